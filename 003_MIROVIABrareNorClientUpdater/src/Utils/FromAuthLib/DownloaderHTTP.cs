@@ -1,0 +1,132 @@
+using MIROVIA.BrareNor.SystemInformation.Common.Logger;
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+
+namespace MIROVIA.BrareNor.ClientUpdater.Utils.FromAuthLib
+{
+    /// <summary>
+    /// Turns the event-based WebClient download into a blocking call. One instance must not run two
+    /// downloads at once, because the event, flag and target path are shared fields.
+    /// </summary>
+    internal class DownloaderHTTP
+    {
+        System.Threading.ManualResetEvent _fileEvent;
+        WebClient _sshCp;
+        bool _isEnd;
+        string _downloadFile;
+
+        /// <summary>
+        /// Resets the state on each call, so the same instance can be reused one download after
+        /// another.
+        /// </summary>
+        public bool Download(string srcFilePath, IWebProxy webProxy, string destFilePath)
+        {
+            this._fileEvent = new ManualResetEvent(false);
+            this._isEnd = false;
+            this._downloadFile = destFilePath;
+
+            return FileTransfer(srcFilePath, webProxy, destFilePath);
+        }
+
+        /// <summary>
+        /// HTTPプロトコルでファイルをダウンロードする
+        /// </summary>
+        /// <param name="srcFilePath">転送元ファイルパス</param>
+        /// <param name="webProxy">プロキシ</param>
+        /// <param name="destFilePath">転送先ファイルパス</param>
+        /// <returns>true:成功 false:失敗</returns>
+        public bool FileTransfer(string srcFilePath, IWebProxy webProxy, string destFilePath)
+        {
+            this._fileEvent.Reset();
+            try
+            {
+                Uri srcFileUri = new Uri(srcFilePath);
+                _sshCp = new WebClient();
+                _sshCp.Proxy = webProxy;
+                _sshCp.DownloadFileCompleted += new AsyncCompletedEventHandler(SshCp_OnTransferEnd);
+                _sshCp.DownloadFileAsync(srcFileUri, destFilePath);
+                // Blocks until the completion handler sets the event. If DownloadFileAsync throws
+                // first, the catch runs instead and the method returns false.
+                _fileEvent.WaitOne();
+            }
+            catch (Exception e)
+            {
+                LoggingService.GetInstance().PrintErrLog(e);
+            }
+            finally
+            {
+                // Cancels any transfer still running before Dispose, so no write continues into
+                // the file after the method returns.
+                if (_sshCp != null)
+                {
+                    if (_sshCp.IsBusy)
+                    {
+                        _sshCp.CancelAsync();
+                    }
+                    _sshCp.Dispose();
+                    _sshCp = null;
+                }
+            }
+            // True only when the completion handler saw no error.
+            return _isEnd;
+        }
+
+        /// <summary>
+        /// ファイル転送処理終了時のイベント
+        /// </summary>
+        /// <param name="sender">WebClientクラス</param>
+        /// <param name="e">WebClientの戻り値</param>
+        private void SshCp_OnTransferEnd(object sender, AsyncCompletedEventArgs e)
+        {
+            //転送の失敗
+            if (e.Error != null)
+            {
+                //エラー内容をログに出力
+                LoggingService.GetInstance().PrintErrLog(e.Error);
+
+                // The event is set before the file is removed, so FileTransfer may return while
+                // the partial file is still being deleted.
+                if (_fileEvent != null)
+                {
+                    _fileEvent.Set();
+                }
+
+                //＊＊＊SV_2012-0048対応 ダウンロード失敗の場合ファイルを削除＊＊＊
+                RemoveDownloadFile();
+            }
+            //転送の成功
+            else
+            {
+                //転送成功フラグをセット
+                this._isEnd = true;
+
+                if (_fileEvent != null)
+                {
+                    _fileEvent.Set();
+                }
+            }
+        }
+
+        /// <summary>
+        /// ダウンロード対象のファイルを削除する
+        /// </summary>
+        private void RemoveDownloadFile()
+        {
+            try
+            {
+                if (File.Exists(this._downloadFile))
+                {
+                    File.Delete(this._downloadFile);
+                }
+            }
+            catch (Exception e)
+            {
+                LoggingService.GetInstance().PrintErrLog(e);
+            }
+        }
+    }
+}

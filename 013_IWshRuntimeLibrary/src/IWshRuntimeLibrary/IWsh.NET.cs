@@ -1,0 +1,29 @@
+namespace IWshRuntimeLibrary
+{
+    using System;
+    using System.Reflection;
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// The GUID and the DispIds must match the Windows Script Host shortcut interface, or the calls
+    /// reach the wrong members.
+    /// </summary>
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsDual), DefaultMember("FullName"), Guid("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B")]
+    public interface IWshShortcut
+    {
+        [DispId(0)]
+        string FullName { [DispId(0)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+        [DispId(0x3eb)]
+        string IconLocation { [param: In, MarshalAs(UnmanagedType.BStr)] [DispId(0x3eb)] set; [DispId(0x3eb)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+        [DispId(0x3ed)]
+        string TargetPath { [param: In, MarshalAs(UnmanagedType.BStr)] [DispId(0x3ed)] set; [DispId(0x3ed)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+        [DispId(0x3ef)]
+        string WorkingDirectory { [param: In, MarshalAs(UnmanagedType.BStr)] [DispId(0x3ef)] set; [DispId(0x3ef)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+        /// <summary>
+        /// Save writes the .lnk file. Until it is called, the property values exist only in memory.
+        /// </summary>
+        [DispId(0x7d1)]
+        void Save();
+    }
+}
