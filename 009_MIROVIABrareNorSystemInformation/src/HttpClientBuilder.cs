@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using MIROVIA.BrareNor.SystemInformation.WebClient.Enum;
 
 namespace MIROVIA.BrareNor.SystemInformation.WebClient
 {

@@ -11,7 +11,9 @@ namespace MIROVIA.BrareNor.SystemInformation.WebClient.Enum
         [Description("application/json")]
         Json,
         [Description("application/msgpack")]
-        MsgPack
+        MsgPack,
+        [Description("application/x-www-form-urlencoded")]
+        FormUrlEncoded
     }
 
     /// <summary>

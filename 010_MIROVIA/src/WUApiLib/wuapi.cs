@@ -188,6 +188,80 @@ namespace WUApiLib
         }
     }
 
+    /// <summary>
+    /// Windows Update Agent session. "new UpdateSession()" creates the COM class UpdateSessionClass
+    /// through the CoClass attribute.
+    /// </summary>
+    [ComImport, Guid("816858A4-260D-4260-933A-2585F1ABC76B"), CoClass(typeof(UpdateSessionClass))]
+    public interface UpdateSession : IUpdateSession
+    {
+    }
+
+    [ComImport, Guid("4CB43D7F-7EEE-4906-8698-60DA1C38F2FE"), ClassInterface(ClassInterfaceType.None), TypeLibType(2)]
+    public class UpdateSessionClass
+    {
+    }
+
+    [ComImport, Guid("816858A4-260D-4260-933A-2585F1ABC76B"), TypeLibType(4304)]
+    public interface IUpdateSession
+    {
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(0x60020004)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        IUpdateSearcher CreateUpdateSearcher();
+    }
+
+    [ComImport, Guid("07F7438C-7709-4CA5-B518-91279288134E"), TypeLibType(4160)]
+    public interface UpdateCollection : System.Collections.IEnumerable
+    {
+        [DispId(0)]
+        IUpdate this[[In] int index]
+        {
+            [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+            [return: MarshalAs(UnmanagedType.Interface)]
+            [DispId(0)]
+            get;
+        }
+
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+        [return: MarshalAs(UnmanagedType.CustomMarshaler, MarshalType="System.Runtime.InteropServices.CustomMarshalers.EnumeratorToEnumVariantMarshaler, CustomMarshalers, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
+        [DispId(-4)]
+        new System.Collections.IEnumerator GetEnumerator();
+
+        [DispId(0x60020001)]
+        int Count
+        {
+            [DispId(0x60020001)]
+            [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+            get;
+        }
+    }
+
+    [ComImport, Guid("EFF90582-2DDC-480F-A06D-60F3FBC362C3"), TypeLibType(4160)]
+    public interface StringCollection : System.Collections.IEnumerable
+    {
+        [DispId(0)]
+        string this[[In] int index]
+        {
+            [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            [DispId(0)]
+            get;
+        }
+
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+        [return: MarshalAs(UnmanagedType.CustomMarshaler, MarshalType="System.Runtime.InteropServices.CustomMarshalers.EnumeratorToEnumVariantMarshaler, CustomMarshalers, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
+        [DispId(-4)]
+        new System.Collections.IEnumerator GetEnumerator();
+
+        [DispId(0x60020001)]
+        int Count
+        {
+            [DispId(0x60020001)]
+            [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+            get;
+        }
+    }
+
 }
 
 #pragma warning restore

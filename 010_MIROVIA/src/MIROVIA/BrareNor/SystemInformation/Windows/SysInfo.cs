@@ -82,7 +82,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows
                     }
                 }
 
-                // This stays null if CollectMode is neither All nor System, and the null is then
+                // This stays null if CollectMode is neither All nor SystemBaseOnly, and the null is then
                 // passed to the cleaner and serialized.
                 InventoryInfo inventoryInfo = null;
 
@@ -111,7 +111,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows
                         PatchData = patchTask.Result
                     };
                 }
-                else if (this.CollectMode == CollectMode.System)
+                else if (this.CollectMode == CollectMode.SystemBaseOnly)
                 {
                     var systemInfoTask = new SystemBase { WindowsUser = user }.RunCollectAsync();
                     systemInfoTask.Wait();

@@ -384,7 +384,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
         /// <exception cref="">正しい情報が取得できない場合は、例外をスローする</exception>
         private Tuple<string, DateTime?> GetLastLoginInfoFromDB()
         {
-            using (LiteDbManager liteDbManager = new LiteDbManager(env: SystemEnvironment.GetSystemDbFileFullName(), dbPassword: AppCommonConfig.GetValue("DB_PASSWORD")))
+            using (LiteDbManager liteDbManager = new LiteDbManager(dbfilePath: SystemEnvironment.GetSystemDbFileFullName(), password: AppCommonConfig.GetValue("DB_PASSWORD")))
             {
                 IEnumerable<LastLogonInfo> lastLogonInfo = liteDbManager.FindAll<LastLogonInfo>();
                 // Count() enumerates the whole result and First() starts a second pass. The first
