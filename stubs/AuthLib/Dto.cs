@@ -11,7 +11,7 @@ namespace DeskTopTimerecorder.Entity.Dto
         public string Scheme { get; set; }
         public string Host { get; set; }
         public string Directory { get; set; }
-        public ProxyDTO Proxy { get; set; }
+        public ProxyDTO Proxy { get; set; } = new ProxyDTO();
     }
 
     public class ProxyDTO

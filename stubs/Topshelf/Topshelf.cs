@@ -43,6 +43,13 @@ namespace Topshelf
     {
     }
 
+    /// <summary>A service class that starts and stops itself.</summary>
+    public interface ServiceControl
+    {
+        bool Start(HostControl hostControl);
+        bool Stop(HostControl hostControl);
+    }
+
     public static class HostFactory
     {
         public static void Run(Action<HostConfigurator> configure)

@@ -27,10 +27,10 @@ namespace Suite.Tests.Helpers
         }
 
         /// <summary>Writes the settings file and reads it, as the service does at the start of each run.</summary>
-        public void WriteSettings(string host)
+        public void WriteSettings(string host, string directory = "/auth")
         {
             File.WriteAllText(System.IO.Path.Combine(Path, "config_app.xml"),
-                $"<SettingDTO><Scheme>http</Scheme><Host>{host}</Host><Directory>/auth</Directory></SettingDTO>");
+                $"<SettingDTO><Scheme>http</Scheme><Host>{host}</Host><Directory>{directory}</Directory></SettingDTO>");
             AuthLib.Settings.InitSettings();
         }
 

@@ -39,6 +39,18 @@ namespace Suite.Tests.Helpers
         }
     }
 
+    public static class TestSystemDb
+    {
+        /// <summary>Uses the test config and starts from an empty system database.</summary>
+        public static void UseFresh()
+        {
+            TestConfig.Use();
+            var file = MIROVIA.BrareNor.SystemInformation.Common.SystemEnvironment.GetSystemDbFileFullName();
+            File.Delete(file);
+            File.Delete(Path.ChangeExtension(file, null) + "-log.db");
+        }
+    }
+
     public class TestConfigProvider : ProtectedConfigurationProvider
     {
         public override XmlNode Decrypt(XmlNode encryptedNode)

@@ -203,6 +203,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Core
                 {
                     // 更新情報取得失敗時
                     _logger.PrintErrLog("Update check failed.");
+                    SendUpdateCheckErrNotifyIfIntervalElapsed();
                 }
                 else if (!checkResult.IsNeedUpdate)
                 {
