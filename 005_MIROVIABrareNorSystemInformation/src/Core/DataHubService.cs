@@ -164,7 +164,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Core
                     }
                     catch (Exception e)
                     {
-                        _sendLogModel.Upsert(sessionEventData, StatusKbn.ProgramDefined, ProcessStatus.FailedURL, e.Message);
+                        _sendLogModel.Upsert(sessionEventData, StatusKbn.ProgramDefined, (int)ProcessStatus.FailedURL, e.Message);
                         _logger.PrintErrLog(e);
 
                         return;
@@ -271,7 +271,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Core
                 // any row already written for the event, as at line 192.
                 if (!sendOK && sessionEventData.WindowsUser != null)
                 {
-                    _sendLogModel.Upsert(sessionEventData, StatusKbn.ProgramDefined, ProcessStatus.OtherException, e.Message);
+                    _sendLogModel.Upsert(sessionEventData, StatusKbn.ProgramDefined, (int)ProcessStatus.OtherException, e.Message);
                 }
                 _logger.PrintErrLog(e);
             }

@@ -58,7 +58,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.HttpClient
                     FileEncrypt = true,
                     SkipDataCollectionIfFileExistsToday = true,
                     //htSysBase.jsonを作成する。
-                    CollectMode = CollectMode.BaseInfo
+                    CollectMode = CollectMode.SystemBaseOnly
                 };
                 // With SkipDataCollectionIfFileExistsToday, a repeat call on the same day may
                 // reuse the existing encrypted file instead of collecting again.

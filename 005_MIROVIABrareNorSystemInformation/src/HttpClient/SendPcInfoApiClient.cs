@@ -57,9 +57,9 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.HttpClient
                     FileEncrypt = true,
                     SkipDataCollectionIfFileExistsToday = true,
                     //htSysInfo.jsonを作成する。
-                    CollectMode = CollectMode.SysInfo
+                    CollectMode = CollectMode.All
                 };
-                // CollectMode.SysInfo produces the full inventory file, as opposed to the base
+                // CollectMode.All produces the full inventory file, as opposed to the base
                 // file used by the PC check.
                 fullFileName = sysInfo.RunInventory(outputDirectory, sessionEventData.WindowsUser);
             }
