@@ -1,4 +1,3 @@
-using DeskTopTimerecorder.Entity.Utils;
 using MIROVIA.BrareNor.SystemInformation.Common.Logger;
 using System;
 using System.Reflection;

@@ -1,7 +1,6 @@
 using AuthLib;
 using DeskTopTimerecorder.Entity;
 using DeskTopTimerecorder.Entity.Dto;
-using DeskTopTimerecorder.SystemFramework.Commons;
 using MIROVIA.BrareNor.SystemInformation.Common;
 
 namespace MIROVIA.BrareNor.SystemInformation.TaskTray.Utils

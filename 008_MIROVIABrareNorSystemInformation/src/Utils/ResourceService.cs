@@ -1,7 +1,6 @@
 using MIROVIA.BrareNor.SystemInformation.Common;
 using MIROVIA.BrareNor.SystemInformation.Common.Configuration;
 using MIROVIA.BrareNor.SystemInformation.Common.Logger;
-using MIROVIA.BrareNor.SystemInformation.Windows.Dialogs;
 using System.Globalization;
 using System.IO;
 using System.Windows;

@@ -1236,7 +1236,7 @@ namespace MIROVIA.BrareNor.SystemInformation.TaskTray.ViewModels
         {
             // メッセージ情報取得
             var model = new MessageDataModel();
-            int allcount = model.GetTotalCount(_siteid, _sid, this.ShowOnlyHidden);
+            long allcount = model.GetTotalCount(_siteid, _sid, this.ShowOnlyHidden);
             // Decimal division before Ceiling keeps the remainder: 25 rows at size 10 give 2.5,
             // rounded up to 3, and 0 rows give 0. _pageSize must be nonzero, since decimal
             // division by zero throws DivideByZeroException.

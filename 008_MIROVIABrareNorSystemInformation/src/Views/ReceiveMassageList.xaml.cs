@@ -1,6 +1,5 @@
 using MIROVIA.BrareNor.SystemInformation.Common;
 using MIROVIA.BrareNor.SystemInformation.TaskTray.Command;
-using MahApps.Metro.Controls;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
