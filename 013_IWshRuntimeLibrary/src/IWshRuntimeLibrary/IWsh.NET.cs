@@ -26,4 +26,29 @@ namespace IWshRuntimeLibrary
         [DispId(0x7d1)]
         void Save();
     }
+
+    /// <summary>
+    /// The Windows Script Host shell. "new WshShell()" creates the COM class WshShellClass through
+    /// the CoClass attribute; its members are called by DispId.
+    /// </summary>
+    [ComImport, Guid("41904400-BE18-11D3-A28B-00104BD35090"), CoClass(typeof(WshShellClass))]
+    public interface WshShell : IWshShell3
+    {
+    }
+
+    [ComImport, Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8"), ClassInterface(ClassInterfaceType.None)]
+    public class WshShellClass
+    {
+    }
+
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), Guid("41904400-BE18-11D3-A28B-00104BD35090")]
+    public interface IWshShell3
+    {
+        /// <summary>
+        /// Returns the shortcut object for the path; nothing is written until its Save is called.
+        /// </summary>
+        [DispId(0x3ea)]
+        [return: MarshalAs(UnmanagedType.IDispatch)]
+        IWshShortcut CreateShortcut([In, MarshalAs(UnmanagedType.BStr)] string PathLink);
+    }
 }

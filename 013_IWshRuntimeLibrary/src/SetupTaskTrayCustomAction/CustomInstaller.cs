@@ -12,6 +12,7 @@ using System.Diagnostics;
 using MIROVIA.BrareNor.SystemInformation.Common.Communication;
 using MIROVIA.BrareNor.SystemInformation.Common.Utils;
 using MIROVIA.BrareNor.SystemInformation.Common;
+using Logger = MIROVIA.BrareNor.SystemInformation.Common.Logger;
 using Microsoft.VisualBasic.FileIO;
 using AuthLib;
 using System.Security.Principal;
