@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MIROVIA.BrareNor.SystemInformation.Common;
-using MIROVIA.BrareNor.SystemInformation.Common.Configuration;
-using MIROVIA.BrareNor.SystemInformation.DbAccess;
 using MIROVIA.BrareNor.SystemInformation.DbAccess.DbEntity;
 using MIROVIA.BrareNor.SystemInformation.Service.DataHub.Enum;
 using MIROVIA.BrareNor.SystemInformation.Service.DataHub.Models;
@@ -22,8 +19,6 @@ namespace Suite.Tests.DataHub
             TestSystemDb.UseFresh();
         }
 
-        private static LiteDbManager Db() => new LiteDbManager(SystemEnvironment.GetSystemDbFileFullName(), AppCommonConfig.GetValue("DB_PASSWORD"));
-
         private static Message Notice(long id, string title, DateTime? start = null, DateTime? end = null) =>
             new Message { MessageId = id, MessageTitle = title, MessageText = "body " + id, StartDate = start, EndDate = end };
 
@@ -35,7 +30,7 @@ namespace Suite.Tests.DataHub
             Assert.Equal(1, model.Upsert("InstallState", InstallState.End.ToString()));
             Assert.Throws<ArgumentNullException>(() => model.Upsert(" ", "x"));
 
-            using (var db = Db())
+            using (var db = TestSystemDb.Open())
             {
                 Assert.Equal("End", db.FindOne<SystemSetting>(s => s.Name == "InstallState").Value);
                 Assert.Equal(1, db.Count<SystemSetting>(s => true));
@@ -46,7 +41,7 @@ namespace Suite.Tests.DataHub
         public void SendLog_TodayCountsAsSentOnlyWithStatus0Or2500_AndOldLogsAreRemoved()
         {
             var today = DateTime.Today;
-            using (var db = Db())
+            using (var db = TestSystemDb.Open())
             {
                 db.Insert(new SendLog { Sid = Sid, SendDate = today, StatusCode = 2500, UpdateTime = DateTime.Now });
                 db.Insert(new SendLog { Sid = "S-other", SendDate = today, StatusCode = 3999, UpdateTime = DateTime.Now });
@@ -86,7 +81,7 @@ namespace Suite.Tests.DataHub
             }, 10, Sid, 1001, out due, out inserted, out updated, out deleted);
             Assert.Equal((1, 1, 1, 2), (due, inserted, updated, deleted));
 
-            using (var db = Db())
+            using (var db = TestSystemDb.Open())
             {
                 var stored = db.Find<InfoMessage>(m => m.Sid == Sid).ToDictionary(m => m.MessageId);
                 Assert.Equal("Maintenance", stored[1].Title);
@@ -107,7 +102,7 @@ namespace Suite.Tests.DataHub
         [Fact]
         public void MessageDeleteLogsOlderThanDate_RemovesNoticesUpdatedBeforeTheDate()
         {
-            using (var db = Db())
+            using (var db = TestSystemDb.Open())
             {
                 db.Insert(new InfoMessage { MessageId = 1, Sid = Sid, UpdateTime = DateTime.Today.AddYears(-4) });
                 db.Insert(new InfoMessage { MessageId = 2, Sid = Sid, UpdateTime = DateTime.Today });
@@ -115,7 +110,7 @@ namespace Suite.Tests.DataHub
 
             Assert.Equal(1, new MessageDataModel().DeleteLogsOlderThanDate(DateTime.Today.AddYears(-3)));
 
-            using (var db = Db())
+            using (var db = TestSystemDb.Open())
             {
                 Assert.Equal(2, db.FindAll<InfoMessage>().Single().MessageId);
             }

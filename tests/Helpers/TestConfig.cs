@@ -49,6 +49,10 @@ namespace Suite.Tests.Helpers
             File.Delete(file);
             File.Delete(Path.ChangeExtension(file, null) + "-log.db");
         }
+
+        public static MIROVIA.BrareNor.SystemInformation.DbAccess.LiteDbManager Open() =>
+            new MIROVIA.BrareNor.SystemInformation.DbAccess.LiteDbManager(
+                MIROVIA.BrareNor.SystemInformation.Common.SystemEnvironment.GetSystemDbFileFullName(), AppCommonConfig.GetValue("DB_PASSWORD"));
     }
 
     public class TestConfigProvider : ProtectedConfigurationProvider

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MIROVIA.BrareNor.SystemInformation.Common;
-using MIROVIA.BrareNor.SystemInformation.Common.Configuration;
-using MIROVIA.BrareNor.SystemInformation.DbAccess;
 using MIROVIA.BrareNor.SystemInformation.DbAccess.DbEntity;
 using MIROVIA.BrareNor.SystemInformation.TaskTray.Models;
 using Suite.Tests.Helpers;
@@ -23,7 +20,7 @@ namespace Suite.Tests.TaskTray
 
         private static List<long> Store(params InfoMessage[] messages)
         {
-            using (var db = new LiteDbManager(SystemEnvironment.GetSystemDbFileFullName(), AppCommonConfig.GetValue("DB_PASSWORD")))
+            using (var db = TestSystemDb.Open())
             {
                 return messages.Select(m => (long)db.Insert(m)).ToList();
             }
