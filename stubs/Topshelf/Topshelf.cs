@@ -71,9 +71,9 @@ namespace Topshelf
         private string _account = "(default account)";
         private IServiceRunner _service;
 
-        public string ServiceName { get; private set; }
-        public string DisplayName { get; private set; }
-        public string Description { get; private set; }
+        private string ServiceName { get; set; }
+        private string DisplayName { get; set; }
+        private string Description { get; set; }
 
         public void Service<T>(Action<ServiceConfigurator<T>> configure) where T : class
         {
@@ -220,8 +220,5 @@ namespace Topshelf.Runtime
     /// <summary>What the AfterInstall action is handed.</summary>
     public interface InstallHostSettings
     {
-        string ServiceName { get; }
-        string DisplayName { get; }
-        string Description { get; }
     }
 }
