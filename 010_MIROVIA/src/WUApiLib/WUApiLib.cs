@@ -22,7 +22,7 @@ namespace WUApiLib
     /// not to the member names.
     /// </summary>
     [Guid("8F45ABF1-F9AE-4B95-A933-F0F66E5056EA"), TypeIdentifier]
-    [ComImport]
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IUpdateSearcher
     {
         [DispId(0x60020004)]

@@ -11,7 +11,7 @@ namespace WUApiLib
     /// Interop declarations for Windows Update Agent COM objects. The GUIDs and DispIds must match
     /// the registered type library exactly, or the calls bind to the wrong members.
     /// </summary>
-    [ComImport, Guid("D40CFF62-E08C-4498-941A-01E25F0FD33C"), TypeLibType(4160)]
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), Guid("D40CFF62-E08C-4498-941A-01E25F0FD33C"), TypeLibType(4160)]
     public interface ISearchResult
     {
         [DispId(0x60020003)]
@@ -24,7 +24,7 @@ namespace WUApiLib
         }
     }
 
-    [ComImport, Guid("BE56A644-AF0E-4E0E-A311-C1D8E695CBFF"), TypeLibType(4160)]
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), Guid("BE56A644-AF0E-4E0E-A311-C1D8E695CBFF"), TypeLibType(4160)]
     public interface IUpdateHistoryEntry
     {
         /// <summary>
@@ -71,7 +71,7 @@ namespace WUApiLib
     /// DefaultMember("Title") lets late-bound callers read the title by indexing the object
     /// directly.
     /// </summary>
-    [ComImport, Guid("6A92B07A-D821-4682-B423-5C805022CC4D"), DefaultMember("Title"), TypeLibType(4160)]
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), Guid("6A92B07A-D821-4682-B423-5C805022CC4D"), DefaultMember("Title"), TypeLibType(4160)]
     public interface IUpdate
     {
         [DispId(0)]
@@ -141,7 +141,7 @@ namespace WUApiLib
         }
     }
 
-    [ComImport, Guid("46297823-9940-4C09-AED9-CD3EA6D05968"), TypeLibType(4160)]
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), Guid("46297823-9940-4C09-AED9-CD3EA6D05968"), TypeLibType(4160)]
     public interface IUpdateIdentity
     {
         [DispId(0x60020003)]
@@ -154,7 +154,7 @@ namespace WUApiLib
         }
     }
 
-    [ComImport, TypeLibType(4160), Guid("A7F04F3C-A290-435B-AADF-A116C3357A5C")]
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), TypeLibType(4160), Guid("A7F04F3C-A290-435B-AADF-A116C3357A5C")]
     public interface IUpdateHistoryEntryCollection : System.Collections.IEnumerable
     {
         [DispId(0)]
@@ -202,7 +202,7 @@ namespace WUApiLib
     {
     }
 
-    [ComImport, Guid("816858A4-260D-4260-933A-2585F1ABC76B"), TypeLibType(4304)]
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), Guid("816858A4-260D-4260-933A-2585F1ABC76B"), TypeLibType(4304)]
     public interface IUpdateSession
     {
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(0x60020004)]
@@ -210,7 +210,7 @@ namespace WUApiLib
         IUpdateSearcher CreateUpdateSearcher();
     }
 
-    [ComImport, Guid("07F7438C-7709-4CA5-B518-91279288134E"), TypeLibType(4160)]
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), Guid("07F7438C-7709-4CA5-B518-91279288134E"), TypeLibType(4160)]
     public interface UpdateCollection : System.Collections.IEnumerable
     {
         [DispId(0)]
@@ -236,7 +236,7 @@ namespace WUApiLib
         }
     }
 
-    [ComImport, Guid("EFF90582-2DDC-480F-A06D-60F3FBC362C3"), TypeLibType(4160)]
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), Guid("EFF90582-2DDC-480F-A06D-60F3FBC362C3"), TypeLibType(4160)]
     public interface StringCollection : System.Collections.IEnumerable
     {
         [DispId(0)]

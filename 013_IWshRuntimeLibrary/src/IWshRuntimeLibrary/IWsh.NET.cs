@@ -8,7 +8,7 @@ namespace IWshRuntimeLibrary
     /// The GUID and the DispIds must match the Windows Script Host shortcut interface, or the calls
     /// reach the wrong members.
     /// </summary>
-    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsDual), DefaultMember("FullName"), Guid("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B")]
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), DefaultMember("FullName"), Guid("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B")]
     public interface IWshShortcut
     {
         [DispId(0)]
