@@ -36,11 +36,12 @@ namespace DeskTopTimerecorder.Entity
         /// <summary>The saved text of prefix + key, or prefix + key itself when there is none.</summary>
         public static string GetMessage(string prefix, string key) => Find(prefix + key) ?? prefix + key;
 
-        /// <summary>The product name saved under the key, or null.</summary>
+        /// <summary>The product name saved under the key; throws when none is saved.</summary>
         public static string GetProductName(SettingDTO setting, string key)
         {
             if (setting == null) { throw new System.ArgumentNullException(nameof(setting)); }
-            return Find(PRODUCT_NAME_PREFIX + key);
+            return Find(PRODUCT_NAME_PREFIX + key)
+                ?? throw new KeyNotFoundException("No product name is saved under " + key + ".");
         }
 
         private static string Find(string key)
