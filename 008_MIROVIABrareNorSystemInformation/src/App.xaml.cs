@@ -29,6 +29,7 @@ namespace MIROVIA.BrareNor.SystemInformation.TaskTray
         private NotifyIcon _notifyIcon;
         private ReceiveMessageList _messageList;
         private LicenseInfo _licenseInfo;
+        private Mutex _instanceMutex;
 
         private void Application_Startup(object sender, StartupEventArgs e)
         {
@@ -36,6 +37,16 @@ namespace MIROVIA.BrareNor.SystemInformation.TaskTray
             LoggingService.FileName = $"{Assembly.GetExecutingAssembly().GetName().Name}_{sid}";
             _logger = LoggingService.GetInstance();
             _logger.PrintInfoLog("Application start.");
+
+            // ユーザーごとに 1 つだけ起動する。2 つ目はパイプを取り合わずにすぐ終了する
+            var pipeName = SystemEnvironment.GetBasePipeName() + "_" + sid;
+            _instanceMutex = new Mutex(true, @"Global\" + pipeName, out bool isCreatedNew);
+            if (!isCreatedNew)
+            {
+                _logger.PrintInfoLog("Application shutdown - The process is already running.");
+                Shutdown();
+                return;
+            }
 
             ResourceService.Current.LoadResouce();
 
@@ -53,7 +64,6 @@ namespace MIROVIA.BrareNor.SystemInformation.TaskTray
             _notifyIcon.DoubleClick += (s, a) => ShowMessageList();
             _notifyIcon.BalloonTipClicked += (s, a) => ShowMessageList();
 
-            var pipeName = SystemEnvironment.GetBasePipeName() + "_" + sid;
             Task.Run(() => ReceiveAsync(pipeName, _cancelPipe.Token));
         }
 

@@ -10,17 +10,31 @@ namespace MIROVIA.BrareNor.SystemInformation.TaskTray.ViewModels
     /// </summary>
     internal class LicenseViewModel : INotifyPropertyChanged
     {
-        private ICommand _closeCommand;
-
+        #region event
+        /// <summary>
+        /// プロパティ変更イベント
+        /// </summary>
         public event PropertyChangedEventHandler PropertyChanged;
+        #endregion
 
-        /// <summary>製品名</summary>
+        #region メンバ変数
+        private ICommand _closeCommand;
+        #endregion
+
+        #region プロパティ
+        /// <summary>
+        /// 製品名
+        /// </summary>
         public string ProductName { get; } = AppUtils.GetProductName();
 
-        /// <summary>バージョン</summary>
+        /// <summary>
+        /// バージョン
+        /// </summary>
         public string Version { get; } = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
-        /// <summary>閉じる</summary>
+        /// <summary>
+        /// 閉じる
+        /// </summary>
         public ICommand CloseCommand
         {
             get { return _closeCommand; }
@@ -29,9 +43,24 @@ namespace MIROVIA.BrareNor.SystemInformation.TaskTray.ViewModels
                 if (_closeCommand != value)
                 {
                     _closeCommand = value;
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("CloseCommand"));
+                    OnPropertyChanged("CloseCommand");
                 }
             }
         }
+        #endregion
+
+        #region メソッド
+        /// <summary>
+        /// プロパティ変更通知
+        /// </summary>
+        /// <param name="propertyName">プロパティ名</param>
+        protected virtual void OnPropertyChanged(string propertyName)
+        {
+            if (PropertyChanged != null)
+            {
+                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+            }
+        }
+        #endregion
     }
 }

@@ -7,11 +7,21 @@ namespace MIROVIA.BrareNor.SystemInformation.TaskTray.ViewModels
     /// </summary>
     public class ProgressRingViewModel : INotifyPropertyChanged
     {
-        private bool _isActive;
-
+        #region event
+        /// <summary>
+        /// プロパティ変更イベント
+        /// </summary>
         public event PropertyChangedEventHandler PropertyChanged;
+        #endregion
 
-        /// <summary>処理中</summary>
+        #region メンバ変数
+        private bool _isActive;
+        #endregion
+
+        #region プロパティ
+        /// <summary>
+        /// 処理中
+        /// </summary>
         public bool IsActive
         {
             get { return _isActive; }
@@ -20,13 +30,40 @@ namespace MIROVIA.BrareNor.SystemInformation.TaskTray.ViewModels
                 if (_isActive != value)
                 {
                     _isActive = value;
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("IsActive"));
+                    OnPropertyChanged("IsActive");
                 }
             }
         }
+        #endregion
 
-        public void Show() => IsActive = true;
+        #region メソッド
+        /// <summary>
+        /// 処理中表示
+        /// </summary>
+        public void Show()
+        {
+            IsActive = true;
+        }
 
-        public void Hide() => IsActive = false;
+        /// <summary>
+        /// 処理中非表示
+        /// </summary>
+        public void Hide()
+        {
+            IsActive = false;
+        }
+
+        /// <summary>
+        /// プロパティ変更通知
+        /// </summary>
+        /// <param name="propertyName">プロパティ名</param>
+        protected virtual void OnPropertyChanged(string propertyName)
+        {
+            if (PropertyChanged != null)
+            {
+                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+            }
+        }
+        #endregion
     }
 }
