@@ -8,7 +8,6 @@ using System;
 using System.Reflection;
 using System.Security.Principal;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace MIROVIA.BrareNor.ClientUpdater.Notifier
 {
@@ -25,33 +24,40 @@ namespace MIROVIA.BrareNor.ClientUpdater.Notifier
         private static LoggingService _logger;
 
         /// <summary>
+        /// Set when a toast activation has been handled. It stays set, so a click handled before
+        /// the main thread starts waiting still ends the process.
+        /// </summary>
+        private static readonly ManualResetEvent _activationHandled = new ManualResetEvent(false);
+
+        /// <summary>
         /// アプリケーションのメインエントリーポイント。
         /// </summary>
         [STAThread]
         private static void Main(string[] args)
         {
-            // トースト再アクティベーション時のイベント登録
-            ToastNotificationManagerCompat.OnActivated -= HandleToastActivation;
-            // The handler is removed and then added, so it is never registered twice and one click
-            // is never handled twice.
-            ToastNotificationManagerCompat.OnActivated += HandleToastActivation;
-
             // The file name must be set before GetInstance, because the name is read when the
             // instance is made. Adding the user SID gives each user a separate log file.
             LoggingService.FileName = $"{Assembly.GetExecutingAssembly().GetName().Name}_" +
                                       $"{WindowsIdentity.GetCurrent().User}";
             _logger = LoggingService.GetInstance();
 
+            // トースト再アクティベーション時のイベント登録 (after the logger exists, because the
+            // activation can arrive on a background thread at once)
+            ToastNotificationManagerCompat.OnActivated -= HandleToastActivation;
+            // The handler is removed and then added, so it is never registered twice and one click
+            // is never handled twice.
+            ToastNotificationManagerCompat.OnActivated += HandleToastActivation;
+
             try
             {
                 // When the user clicks a notice, the process is started again without the launch
-                // key. This branch only runs a message loop and waits for HandleToastActivation,
-                // which ends the loop with Application.Exit.
+                // key. This branch only waits for HandleToastActivation, which sets
+                // _activationHandled when it is done.
                 if (ToastNotificationManagerCompat.WasCurrentProcessToastActivated())
                 {
                     // サイドローディング ⇒ トーストクリック再アクティベーション
                     _logger.PrintInfoLog("Launched via toast click action.");
-                    Application.Run();
+                    _activationHandled.WaitOne();
                 }
                 else
                 {
@@ -115,7 +121,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Notifier
                    )
                 {
                     // SendMessage can block through the connect timeout and the retries before
-                    // Application.Exit runs in finally.
+                    // _activationHandled is set in finally.
                     var pipeName = AppCommonConfig.GetValue("APP_PIPE_NAME");
                     var pipeClient = new NamedPipeClient(LoggingService.GetInstance(), pipeName);
                     pipeClient.SendMessage("StartUpdate");
@@ -128,9 +134,9 @@ namespace MIROVIA.BrareNor.ClientUpdater.Notifier
             finally
             {
                 _logger.PrintInfoLog("Application shutdown. (Toast activation handle)");
-                // Exit runs in every case, even on failure, so a process started by a click never
-                // stays alive after handling it.
-                Application.Exit();
+                // The event is set in every case, even on failure, so a process started by a click
+                // never stays alive after handling it.
+                _activationHandled.Set();
             }
         }
     }

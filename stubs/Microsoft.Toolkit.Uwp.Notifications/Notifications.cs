@@ -3,7 +3,8 @@
 // notification folder (<LocalApplicationData>/ToastNotifications, one file per group and tag,
 // replacing the earlier one); History.Remove deletes it. A process started with
 // "-ToastActivated [toast file]" counts as started by a click on that toast (default: the newest
-// file in the folder) and raises OnActivated with its arguments once its message loop runs.
+// file in the folder) and raises OnActivated with its arguments on a background thread, as Windows
+// calls the toolkit's activator.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -124,7 +125,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
         public static ToastNotificationHistoryCompat History { get; } = new ToastNotificationHistoryCompat();
 
-        /// <summary>Raised, on the message loop, with the arguments of the toast whose click started this process.</summary>
+        /// <summary>Raised, on a background thread, with the arguments of the toast whose click started this process.</summary>
         public static event OnActivated OnActivated
         {
             add
@@ -133,7 +134,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
                 if (WasCurrentProcessToastActivated() && !_deliveryPending)
                 {
                     _deliveryPending = true;
-                    System.Windows.Forms.Application.Idle += DeliverActivation;
+                    System.Threading.ThreadPool.QueueUserWorkItem(_ => DeliverActivation());
                 }
             }
             remove { _onActivated -= value; }
@@ -144,9 +145,8 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
         public static ToastNotifierCompat CreateToastNotifier() => new ToastNotifierCompat();
 
-        private static void DeliverActivation(object sender, EventArgs e)
+        private static void DeliverActivation()
         {
-            System.Windows.Forms.Application.Idle -= DeliverActivation;
             _onActivated?.Invoke(new ToastNotificationActivatedEventArgsCompat(ReadClickedToastArguments()));
         }
 
