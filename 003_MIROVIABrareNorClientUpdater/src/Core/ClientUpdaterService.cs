@@ -193,8 +193,8 @@ namespace MIROVIA.BrareNor.ClientUpdater.Core
                 UpdateChecker updateChecker = new UpdateChecker();
                 var checkResult = await updateChecker.CheckForUpdateAsync(cachedUpdateInfo);
 
-                // 更新情報キャッシュ更新
-                if (cachedUpdateInfo == null)
+                // 更新情報キャッシュ更新 (a failed check is not cached, so the next event checks again)
+                if (cachedUpdateInfo == null && checkResult.IsCheckSuccess)
                 {
                     _cachedUpdateInfoRepository.Upsert(sid, checkResult.LatestVersion, checkResult.InstallerUrl, checkResult.HashValue, checkResult.NotifyIntervalDays);
                 }

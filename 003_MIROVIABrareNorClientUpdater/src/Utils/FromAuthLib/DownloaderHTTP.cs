@@ -88,15 +88,15 @@ namespace MIROVIA.BrareNor.ClientUpdater.Utils.FromAuthLib
                 //エラー内容をログに出力
                 LoggingService.GetInstance().PrintErrLog(e.Error);
 
-                // The event is set before the file is removed, so FileTransfer may return while
-                // the partial file is still being deleted.
+                //＊＊＊SV_2012-0048対応 ダウンロード失敗の場合ファイルを削除＊＊＊
+                RemoveDownloadFile();
+
+                // The event is set after the file is removed, so a retry that follows the return
+                // of FileTransfer finds no deletion still running.
                 if (_fileEvent != null)
                 {
                     _fileEvent.Set();
                 }
-
-                //＊＊＊SV_2012-0048対応 ダウンロード失敗の場合ファイルを削除＊＊＊
-                RemoveDownloadFile();
             }
             //転送の成功
             else
