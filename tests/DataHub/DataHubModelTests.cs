@@ -96,6 +96,14 @@ namespace Suite.Tests.DataHub
             Assert.Equal((0, 0, 0, 0), (due, inserted, updated, deleted));
             model.Upsert(new List<Message>(), 10, Sid, 1001, out due, out inserted, out updated, out deleted);
             Assert.Equal((0, 0, 0, 3), (due, inserted, updated, deleted));
+
+            // A deleted notice that is sent again unchanged is shown again.
+            model.Upsert(new List<Message> { Notice(1, "Maintenance") }, 10, Sid, 1001, out due, out inserted, out updated, out deleted);
+            Assert.Equal((0, 0, 1, 0), (due, inserted, updated, deleted));
+            using (var db = TestSystemDb.Open())
+            {
+                Assert.False(db.FindOne<InfoMessage>(m => m.Sid == Sid && m.MessageId == 1).IsDeleted);
+            }
             Assert.Throws<ArgumentNullException>(() => model.Upsert(new List<Message>(), 10, "", 1001, out due, out inserted, out updated, out deleted));
         }
 

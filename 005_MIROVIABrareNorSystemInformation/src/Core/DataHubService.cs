@@ -204,6 +204,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Core
                     {
                         return;
                     }
+                    sendOK = true;
 
                     // Get the UUID
                     var sys = new SysInfo();
@@ -266,9 +267,8 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Core
             catch (Exception e)
             {
                 // The failure is recorded only once a user is known, because the send log is keyed
-                // by the user's SID. sendOK is never set to true in this method, so every
-                // exception after user resolution writes an OtherException row. That row replaces
-                // any row already written for the event, as at line 192.
+                // by the user's SID. Once the PC information has been sent, sendOK is true, so a
+                // later failure keeps the successful send row.
                 if (!sendOK && sessionEventData.WindowsUser != null)
                 {
                     _sendLogModel.Upsert(sessionEventData, StatusKbn.ProgramDefined, (int)ProcessStatus.OtherException, e.Message);
@@ -343,7 +343,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Core
                 // Create a query
                 string queryString = "SELECT * FROM Win32_NTLogEvent WHERE LogFile = 'Security' " +
                                       "  AND EventCode = '4624' " +
-                                      " AND TimeGenerated > " + DateTime.Today.ToUniversalTime().AddDays(-1).ToString("yyyyMMdd");
+                                      " AND TimeGenerated > '" + ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Today.ToUniversalTime().AddDays(-1)) + "'";
                 var query = new ObjectQuery(queryString);
 
                 // Execute the query

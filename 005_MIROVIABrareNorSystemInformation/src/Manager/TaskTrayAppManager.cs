@@ -65,7 +65,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Manager
             {
                 // SIDs are compared as strings. Example: the same user has the same SID string
                 // across sessions.
-                if (p.GetUserFromProcess().User.ToString() == _logonUser.User.ToString())
+                if (p.GetUserFromProcess()?.User.ToString() == _logonUser.User.ToString())
                 {
                     isFound = true;
                     break;

@@ -94,10 +94,9 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Models
                         var dbRecord = dbRecords.FirstOrDefault(r => r.MessageId == msg.MessageId && r.SiteId == siteid && r.Sid == uid);
                         if (dbRecord != null)//update
                         {
-                            // A notice that was marked deleted but is received again with
-                            // unchanged content is not revived, because IsDeleted is only reset
-                            // when content differs.
-                            if (HasChanged(dbRecord, msg))
+                            // A notice that was marked deleted and is received again is revived,
+                            // even with unchanged content.
+                            if (HasChanged(dbRecord, msg) || dbRecord.IsDeleted)
                             {
                                 dbRecord.Title = msg.MessageTitle;
                                 dbRecord.Body = msg.MessageText;

@@ -39,7 +39,8 @@ namespace MIROVIA.BrareNor.SystemInformation.Common.Secutiry
             out UInt32 pBytesReturned
         );
 
-        /// DLL to free the memory allocated by the WTSQuerySessionInformation method.
+        /// Frees arrays of WTS_SESSION_INFO_1 or WTS_PROCESS_INFO_EX entries; a buffer from
+        /// WTSQuerySessionInformation is freed with WTSFreeMemory.
         [DllImport("wtsapi32.dll")]
         static extern void WTSFreeMemoryEx(
             WTS_TYPE_CLASS WTSTypeClass,
@@ -327,7 +328,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Common.Secutiry
             // the buffer is freed below.
             WTSINFOEX infoex = (WTSINFOEX)Marshal.PtrToStructure(SessionInfo, typeof(WTSINFOEX));
 
-            // When this check returns early, the buffer is not passed to WTSFreeMemoryEx.
+            // When this check returns early, the buffer is not passed to WTSFreeMemory.
             if (infoex.Level != 1)
             {
                 return LockState.Unknown;
@@ -337,7 +338,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Common.Secutiry
 
             // Freed only after SessionFlags has been copied out, because reading the buffer after
             // freeing it would be invalid.
-            WTSFreeMemoryEx(WTS_TYPE_CLASS.WTSTypeSessionInfoLevel1, SessionInfo, Count);
+            WTSFreeMemory(SessionInfo);
 
             return ConvertSessionFlags(lockState);
         }
@@ -393,7 +394,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Common.Secutiry
             // buffer is freed.
             infoLevel1 = infoex.Data.WTSInfoExLevel1;
 
-            WTSFreeMemoryEx(WTS_TYPE_CLASS.WTSTypeSessionInfoLevel1, ppSession, Count);
+            WTSFreeMemory(ppSession);
 
             return true;
         }

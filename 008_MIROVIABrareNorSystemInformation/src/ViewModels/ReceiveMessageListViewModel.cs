@@ -1213,7 +1213,8 @@ namespace MIROVIA.BrareNor.SystemInformation.TaskTray.ViewModels
         /// <param name="items">メッセージ一覧</param>
         private void RestoreCheckedInfo(ObservableCollection< InfoMessage> items)
         {
-            // Rows whose Id has no entry keep the Hidden value returned by GetData.
+            // Rows whose Id has no entry keep the Hidden value returned by GetData. In the
+            // hidden-only list the entry is stored inverted, so it is inverted back here.
             if (items == null || _checkedItemList.Count == 0)
             {
                 return;
@@ -1223,7 +1224,7 @@ namespace MIROVIA.BrareNor.SystemInformation.TaskTray.ViewModels
             {
                 if (_checkedItemList.ContainsKey(item.Id))
                 {
-                    item.Hidden = _checkedItemList[item.Id];
+                    item.Hidden = _showOnlyHidden ? !_checkedItemList[item.Id] : _checkedItemList[item.Id];
                 }
             }
         }
