@@ -17,6 +17,24 @@ namespace WUApiLib
         ssOthers,   
     }
 
+    [TypeIdentifier("b596cc9f-56e5-419e-a622-e01bb457431e", "WUApiLib.UpdateOperation")]
+    public enum UpdateOperation
+    {
+        uoInstallation = 1,
+        uoUninstallation,
+    }
+
+    [TypeIdentifier("b596cc9f-56e5-419e-a622-e01bb457431e", "WUApiLib.OperationResultCode")]
+    public enum OperationResultCode
+    {
+        orcNotStarted,
+        orcInProgress,
+        orcSucceeded,
+        orcSucceededWithErrors,
+        orcFailed,
+        orcAborted,
+    }
+
     /// <summary>
     /// The GUID and each DispId must match the registered type library; COM binds to these numbers,
     /// not to the member names.

@@ -27,6 +27,22 @@ namespace WUApiLib
     [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), Guid("BE56A644-AF0E-4E0E-A311-C1D8E695CBFF"), TypeLibType(4160)]
     public interface IUpdateHistoryEntry
     {
+        [DispId(0x60020001)]
+        UpdateOperation Operation
+        {
+            [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+            [DispId(0x60020001)]
+            get;
+        }
+
+        [DispId(0x60020002)]
+        OperationResultCode ResultCode
+        {
+            [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+            [DispId(0x60020002)]
+            get;
+        }
+
         /// <summary>
         /// COM DATE values are marshalled to DateTime without a Kind. Windows Update Agent reports
         /// these times in UTC, so callers should not treat them as local.

@@ -79,8 +79,8 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
                 {
                     foreach (IUpdateHistoryEntry item in history)
                     {
-                        // 適用パッチに含まれていないものは、インストール済とみなす
-                        if (!unpatches.Any(u => item.UpdateIdentity != null && item.UpdateIdentity.UpdateID == u.Id))
+                        // 適用パッチに含まれていない、インストールに成功したものは、インストール済とみなす
+                        if (IsInstalledEntry(item) && !unpatches.Any(u => item.UpdateIdentity != null && item.UpdateIdentity.UpdateID == u.Id))
                         {
                             var info = new DataModels.PatchInfo();
                             info.Id = item.UpdateIdentity?.UpdateID;
@@ -128,21 +128,21 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
                 var unpatches = this.GetUnpatches();
                 if (unpatches.UnPatchCollection == null || unpatches.UnPatchCollection.Count <= 0)
                 {
-                    // With no pending updates, the first history entry is taken as the latest,
-                    // which assumes the history query returns newest first.
-                    targetUtcDateTime = history[0].Date;
+                    // With no pending updates, the first successful installation in the history is
+                    // taken as the latest, which assumes the history query returns newest first.
+                    targetUtcDateTime = history.Cast<IUpdateHistoryEntry>().FirstOrDefault(IsInstalledEntry)?.Date;
                 }
                 else
                 {
-                    // Entries without an identity are skipped. The first history entry not found
-                    // among the pending updates gives the date, so if every entry matches, null is
-                    // returned.
+                    // Entries without an identity, and failed or uninstall entries, are skipped. The
+                    // first history entry not found among the pending updates gives the date, so
+                    // if every entry matches, null is returned.
                     for (var i = 0; i < history.Count; i++)
                     {
                         // 適用、適用済に含まれていないものの適用日を返却
                         var foundFlag = false;
                         var item = history[i];
-                        if (item.UpdateIdentity != null)
+                        if (item.UpdateIdentity != null && IsInstalledEntry(item))
                         {
                             for (var j = 0; j < unpatches.UnPatchCollection.Count; j++)
                             {
@@ -166,6 +166,13 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
                 return targetUtcDateTime;
             }
             catch { throw; }
+        }
+
+        /// <summary>履歴の項目がインストールに成功したものか</summary>
+        private static bool IsInstalledEntry(IUpdateHistoryEntry entry)
+        {
+            return entry.Operation == UpdateOperation.uoInstallation
+                && (entry.ResultCode == OperationResultCode.orcSucceeded || entry.ResultCode == OperationResultCode.orcSucceededWithErrors);
         }
 
         /// <summary>更新履歴の取得 Windows Update (wuapi.dll)  </summary>
@@ -298,6 +305,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
             var fileFullName = string.Empty;
             StringBuilder outputText = new StringBuilder();
             outputText.AppendLine("SearchType,UpdateID,Name,Description,Date");
+            string ToCsvField(string value) => "\"" + value?.Replace("\"", "\"\"") + "\"";
 
             try
             {
@@ -319,14 +327,14 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
 
                 // インストール済み更新プログラムの一覧を取得（Microsoft Update )
                 var result = updateSearcher.Search(@"IsInstalled=1");
-                // The CSV fields are joined without quoting, so a comma inside a title or
-                // description shifts the columns.
+                // Titles and descriptions are quoted, so a comma or line break inside them stays
+                // in its field.
                 if (result.Updates.Count > 0)
                 {
                     for (int i = 0; i < result.Updates.Count; i++)
                     {
                         var item = result.Updates[i];
-                        outputText.AppendLine(@"IsInstalled=1" + "," + item.Identity.UpdateID + "," + item.Title + "," + item.Description + "," + item.LastDeploymentChangeTime.ToString("yyyy/MM/dd HH:mm:ss"));
+                        outputText.AppendLine(@"IsInstalled=1" + "," + item.Identity.UpdateID + "," + ToCsvField(item.Title) + "," + ToCsvField(item.Description) + "," + item.LastDeploymentChangeTime.ToString("yyyy/MM/dd HH:mm:ss"));
                     }
                 }
 
@@ -343,7 +351,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
                     for (int i = 0; i < count; i++)
                     {
                         var item = updatehistory[i];
-                        outputText.AppendLine(@"QueryHistory" + "," + item.UpdateIdentity.UpdateID + "," + item.Title + "," + item.Description + "," + item.Date.ToString("yyyy/MM/dd HH:mm:ss"));
+                        outputText.AppendLine(@"QueryHistory" + "," + item.UpdateIdentity?.UpdateID + "," + ToCsvField(item.Title) + "," + ToCsvField(item.Description) + "," + item.Date.ToString("yyyy/MM/dd HH:mm:ss"));
                     }
                 }
 

@@ -53,6 +53,10 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
         /// This flag makes RegOpenKeyEx use the 64-bit registry view.
         /// </summary>
         private const int KEY_WOW64_64KEY = 0x0100;
+        /// <summary>
+        /// This flag makes RegOpenKeyEx use the 32-bit registry view.
+        /// </summary>
+        private const int KEY_WOW64_32KEY = 0x0200;
 
         // 返回
         private const int ERROR_SUCCESS = 0;
@@ -239,7 +243,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
                                     // key's last write time is used as the install date instead.
                                     // Path.Combine joins the two parts with a backslash, giving a
                                     // registry-style path relative to the hive.
-                                    softInfo.InstallDate = GetKeyLastWriteDate(registyHive, Path.Combine(subKeyPath, item));
+                                    softInfo.InstallDate = GetKeyLastWriteDate(registyHive, registryView, Path.Combine(subKeyPath, item));
                                 }
                                 softInfo.InstallLocation = install_location;
                                 softInfo.InstallSource = install_source;
@@ -300,7 +304,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
             return string.Empty;
 
         }
-        private string GetKeyLastWriteDate(RegistryHive registyHive, string subKey)
+        private string GetKeyLastWriteDate(RegistryHive registyHive, RegistryView registryView, string subKey)
         {
             IntPtr hKey = IntPtr.Zero;
             try
@@ -324,7 +328,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
                         break;
                 }
                 // 确定注册表项权限
-                if (RegOpenKeyEx(basekey, subKey, 0, KEY_READ | KEY_WOW64_64KEY, out hKey) != ERROR_SUCCESS)
+                if (RegOpenKeyEx(basekey, subKey, 0, KEY_READ | (registryView == RegistryView.Registry32 ? KEY_WOW64_32KEY : KEY_WOW64_64KEY), out hKey) != ERROR_SUCCESS)
                 {
                     return string.Empty;
                 }
