@@ -210,11 +210,12 @@ namespace SetupClientUpdaterCustomAction
             using (var service = new ServiceController(serviceName))
             {
                 service.Refresh();
-                // Stop is requested without waiting, so the unregister call that follows can run
-                // while the service is still stopping.
+                // Waits for Stopped, so the unregister call that follows runs only once the service
+                // no longer holds its files.
                 if (service.Status == ServiceControllerStatus.Running)
                 {
                     service.Stop();
+                    service.WaitForStatus(ServiceControllerStatus.Stopped);
                 }
             }
         }
@@ -224,7 +225,7 @@ namespace SetupClientUpdaterCustomAction
             if (!IsServiceExists(serviceName)) return;
             // sc.exe requires the space after "start="; redirected output is never read, and a
             // full pipe buffer could block WaitForExit.
-            var command = $"config \"{serviceName}\" start=auto";
+            var command = $"config \"{serviceName}\" start= auto";
             using (var proc = Process.Start(
                 new ProcessStartInfo
                 {
@@ -307,7 +308,8 @@ namespace SetupClientUpdaterCustomAction
                     var desc = new SERVICE_DESCRIPTION { lpDescription = discription };
 
                     // The struct holds a string pointer, so StructureToPtr allocates native memory
-                    // for the text; only the struct block is freed below with FreeHGlobal.
+                    // for the text; DestroyStructure frees it, and the struct block is freed below
+                    // with FreeHGlobal.
                     hService = Marshal.AllocHGlobal(Marshal.SizeOf(desc));
                     Marshal.StructureToPtr(desc, hService, false);
 
@@ -318,6 +320,7 @@ namespace SetupClientUpdaterCustomAction
                     {
                         WriteMessage("Failed to update the service description.");
                     }
+                    Marshal.DestroyStructure(hService, typeof(SERVICE_DESCRIPTION));
                 }
                 catch
                 {

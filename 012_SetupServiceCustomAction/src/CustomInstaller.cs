@@ -304,11 +304,12 @@ namespace SetupServiceCustomAction
             using (var serviceController = new ServiceController(serviceName))
             {
                 serviceController.Refresh();
-                // Stop is called only from Running and does not wait for Stopped, so the uninstall
-                // below may run while the service is still stopping.
+                // Stop is called only from Running and waits for Stopped, so the uninstall below
+                // runs only once the service has stopped.
                 if (serviceController.Status == ServiceControllerStatus.Running)
                 {
                     serviceController.Stop();
+                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
                 }
             }
         }
@@ -326,7 +327,7 @@ namespace SetupServiceCustomAction
 
             // The name is quoted in case it has spaces, and sc.exe requires "start=" to be one
             // token followed by the value.
-            var args = "config \"" + serviceName + "\" start=auto";
+            var args = "config \"" + serviceName + "\" start= auto";
 
             var process = Process.Start(new ProcessStartInfo
             {
@@ -387,7 +388,8 @@ namespace SetupServiceCustomAction
 
                     // The struct holds a single string pointer, so this unmanaged block has
                     // pointer size and StructureToPtr writes a separately allocated copy of the
-                    // string into it. Only the block itself is released below.
+                    // string into it. DestroyStructure frees that copy and the block itself is
+                    // released below.
                     hServiceConfigDesc = Marshal.AllocHGlobal(Marshal.SizeOf(sd));
                     Marshal.StructureToPtr(sd, hServiceConfigDesc, false);
 
@@ -400,6 +402,7 @@ namespace SetupServiceCustomAction
                     {
                         WriteMessage("Failed to update the service description.");
                     }
+                    Marshal.DestroyStructure(hServiceConfigDesc, typeof(SERVICE_DESCRIPTION));
                 }
                 catch
                 {

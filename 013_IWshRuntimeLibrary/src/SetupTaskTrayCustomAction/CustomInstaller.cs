@@ -268,7 +268,7 @@ namespace SetupTaskTrayCustomAction
             {
                 // Owners are compared by their SID string, so the match is on the user rather than
                 // the session.
-                if (SessionUtils.GetUserFromProcess(item).User.ToString() == logonUser.User.ToString())
+                if (SessionUtils.GetUserFromProcess(item)?.User.ToString() == logonUser.User.ToString())
                 {
                     flg = true;
                     break;
