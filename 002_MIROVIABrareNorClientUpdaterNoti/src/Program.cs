@@ -110,13 +110,11 @@ namespace MIROVIA.BrareNor.ClientUpdater.Notifier
                 _logger.PrintDebugLog("Toast activation handled.");
 
                 // 再アクティベートされたクリック通知を消去する
-                ToastNotificationManager.RemoveNotification("UpdaterNotification", "MIROVIA.BrareNor.ClientUpdater");
-                // The tag and group here must equal Constants.BULK_TAG and BULK_GROUP, or the
-                // clicked notice stays in the notification history.
+                ToastNotificationManager.RemoveNotification(Common.Constants.BULK_TAG, Common.Constants.BULK_GROUP);
                 var args = ToastArguments.Parse(toastArgs.Argument);
 
                 // 通知の応答種別が必須の場合、アップデート開始を通知する
-                if (args.TryGetValue("IsRequireResponse", out ResponseType resType)
+                if (args.TryGetValue(Common.Constants.REQ_RESPONSE_KEY, out ResponseType resType)
                     && resType == ResponseType.Required
                    )
                 {

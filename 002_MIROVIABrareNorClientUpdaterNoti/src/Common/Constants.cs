@@ -25,7 +25,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Notifier.Common
         /// </summary>
         internal const string BULK_GROUP = "MIROVIA.BrareNor.ClientUpdater";
         /// <summary>
-        /// HandleToastActivation uses these same literal values to remove the clicked notice.
+        /// HandleToastActivation removes the clicked notice by these same values.
         /// </summary>
         internal const string BULK_TAG = "UpdaterNotification";
     }
