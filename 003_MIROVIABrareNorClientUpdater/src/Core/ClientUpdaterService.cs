@@ -1,4 +1,5 @@
 using MIROVIA.BrareNor.ClientUpdater.Communication;
+using MIROVIA.BrareNor.ClientUpdater.Constants;
 using MIROVIA.BrareNor.ClientUpdater.Features;
 using MIROVIA.BrareNor.ClientUpdater.Infrastructure.DB;
 using MIROVIA.BrareNor.ClientUpdater.Models;
@@ -429,8 +430,8 @@ namespace MIROVIA.BrareNor.ClientUpdater.Core
         /// </summary>
         private void SendUpdateCheckErrNotifyIfIntervalElapsed()
         {
-            // The default is seven days, used when the setting is missing or not an integer.
-            Int32 notifyIntervalDays = 7;
+            // The default is used when the setting is missing or not an integer.
+            Int32 notifyIntervalDays = ConstValues.NOTIFY_INTERVAL_DAYS_DEFAULT;
             try
             {
                 // ユーザ情報を取得

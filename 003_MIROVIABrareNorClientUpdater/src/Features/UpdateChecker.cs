@@ -1,3 +1,4 @@
+using MIROVIA.BrareNor.ClientUpdater.Constants;
 using MIROVIA.BrareNor.ClientUpdater.Infrastructure.WebApi;
 
 using MIROVIA.BrareNor.ClientUpdater.Models;
@@ -55,7 +56,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Features
                     result.HashValue = updateInfo.HashValue;
 
                     // TenantConfigの情報を優先する
-                    var notifyIntervalDays = 7;
+                    var notifyIntervalDays = ConstValues.NOTIFY_INTERVAL_DAYS_DEFAULT;
                     var defaultValue = AppCommonConfig.GetValue("NOTIFY_INTERVAL_DAYS");
                     if (!updateInfo.NotifyIntervalDays.HasValue
                         && int.TryParse(defaultValue, out var intInterval))
