@@ -14,7 +14,7 @@ namespace MIROVIA.BrareNor.ClientUpdater
 
             HostFactory.Run(x =>
             {
-                x.AfterInstall(sss =>
+                x.AfterInstall(settings =>
                 {
                 });
                 x.AfterUninstall(() => { });
@@ -23,9 +23,9 @@ namespace MIROVIA.BrareNor.ClientUpdater
                     s.ConstructUsing(name => new ClientUpdaterService());
                     s.WhenStarted((tc, hostControl) => tc.Start(hostControl));
                     s.WhenStopped((tc, hostControl) => tc.Stop(hostControl));
-                    s.WhenSessionChanged((tc, hostControl, ars) =>
+                    s.WhenSessionChanged((tc, hostControl, arguments) =>
                     {
-                        tc.SessionChanged(hostControl, ars);
+                        tc.SessionChanged(hostControl, arguments);
                     });
                 });
 

@@ -151,7 +151,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Core
                     _logger.PrintInfoLog("Cached update info is null or expired.");
 
                     // 通知リソース文字列更新
-                    UpdateI18String(sid);
+                    UpdateI18nString(sid);
 
                     // 最新版情報チェック処理
                     await ExecuteCheckForUpdateProcessAsync();
@@ -400,7 +400,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Core
         /// <summary>
         ///  通知リソース文字列を更新する
         /// </summary>
-        private void UpdateI18String(String sid)
+        private void UpdateI18nString(String sid)
         {
             try
             {

@@ -10,15 +10,14 @@ namespace MIROVIA.BrareNor.ClientUpdater.Notification
     /// </summary>
     internal static class IntervalController
     {
-        private static readonly LastNotifyInfoRepository _lastNotifyInfoModel = new LastNotifyInfoRepository();
+        private static readonly LastNotifyInfoRepository _lastNotifyInfoRepository = new LastNotifyInfoRepository();
 
         public static bool IsIntervalElapsed(string sid, int intervalDays)
         {
             var result = false;
             try
             {
-                DateTime? lastNotifyDateTimeLocal = null;
-                lastNotifyDateTimeLocal = _lastNotifyInfoModel.GetLastNotifyDate(sid);
+                var lastNotifyDateTimeLocal = _lastNotifyInfoRepository.GetLastNotifyDate(sid);
                 // A user who has never been notified always counts as elapsed.
                 if (!lastNotifyDateTimeLocal.HasValue)
                 {
@@ -46,7 +45,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Notification
         {
             try
             {
-                _lastNotifyInfoModel.Upsert(sid);
+                _lastNotifyInfoRepository.Upsert(sid);
             }
             catch (Exception e)
             {

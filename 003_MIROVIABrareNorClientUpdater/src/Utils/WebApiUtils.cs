@@ -10,7 +10,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Utils
     {
         public static void WriteLogHttpRequestError(IWebApiResponse webApiResponse)
         {
-            var sl = LoggingService.GetInstance();
+            var logger = LoggingService.GetInstance();
             var message = "Http Request Error.";
             if (webApiResponse.HttpResponse != null)
             {
@@ -20,11 +20,11 @@ namespace MIROVIA.BrareNor.ClientUpdater.Utils
             // message is written.
             if (webApiResponse.HttpResponse != null && webApiResponse.HttpResponse.RetryException != null)
             {
-                sl.PrintErrLog(message, webApiResponse.HttpResponse.RetryException);
+                logger.PrintErrLog(message, webApiResponse.HttpResponse.RetryException);
             }
             else
             {
-                sl.PrintErrLog(message);
+                logger.PrintErrLog(message);
             }
         }
 

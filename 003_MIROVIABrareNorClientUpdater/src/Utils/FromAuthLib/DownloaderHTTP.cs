@@ -15,8 +15,8 @@ namespace MIROVIA.BrareNor.ClientUpdater.Utils.FromAuthLib
     internal class DownloaderHTTP
     {
         System.Threading.ManualResetEvent _fileEvent;
-        WebClient _sshCp;
-        bool _isEnd;
+        WebClient _webClient;
+        bool _isSuccess;
         string _downloadFile;
 
         /// <summary>
@@ -26,7 +26,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Utils.FromAuthLib
         public bool Download(string srcFilePath, IWebProxy webProxy, string destFilePath)
         {
             this._fileEvent = new ManualResetEvent(false);
-            this._isEnd = false;
+            this._isSuccess = false;
             this._downloadFile = destFilePath;
 
             return FileTransfer(srcFilePath, webProxy, destFilePath);
@@ -45,10 +45,10 @@ namespace MIROVIA.BrareNor.ClientUpdater.Utils.FromAuthLib
             try
             {
                 Uri srcFileUri = new Uri(srcFilePath);
-                _sshCp = new WebClient();
-                _sshCp.Proxy = webProxy;
-                _sshCp.DownloadFileCompleted += new AsyncCompletedEventHandler(SshCp_OnTransferEnd);
-                _sshCp.DownloadFileAsync(srcFileUri, destFilePath);
+                _webClient = new WebClient();
+                _webClient.Proxy = webProxy;
+                _webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(WebClient_OnTransferEnd);
+                _webClient.DownloadFileAsync(srcFileUri, destFilePath);
                 // Blocks until the completion handler sets the event. If DownloadFileAsync throws
                 // first, the catch runs instead and the method returns false.
                 _fileEvent.WaitOne();
@@ -61,18 +61,18 @@ namespace MIROVIA.BrareNor.ClientUpdater.Utils.FromAuthLib
             {
                 // Cancels any transfer still running before Dispose, so no write continues into
                 // the file after the method returns.
-                if (_sshCp != null)
+                if (_webClient != null)
                 {
-                    if (_sshCp.IsBusy)
+                    if (_webClient.IsBusy)
                     {
-                        _sshCp.CancelAsync();
+                        _webClient.CancelAsync();
                     }
-                    _sshCp.Dispose();
-                    _sshCp = null;
+                    _webClient.Dispose();
+                    _webClient = null;
                 }
             }
             // True only when the completion handler saw no error.
-            return _isEnd;
+            return _isSuccess;
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Utils.FromAuthLib
         /// </summary>
         /// <param name="sender">WebClientクラス</param>
         /// <param name="e">WebClientの戻り値</param>
-        private void SshCp_OnTransferEnd(object sender, AsyncCompletedEventArgs e)
+        private void WebClient_OnTransferEnd(object sender, AsyncCompletedEventArgs e)
         {
             //転送の失敗
             if (e.Error != null)
@@ -102,7 +102,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Utils.FromAuthLib
             else
             {
                 //転送成功フラグをセット
-                this._isEnd = true;
+                this._isSuccess = true;
 
                 if (_fileEvent != null)
                 {
