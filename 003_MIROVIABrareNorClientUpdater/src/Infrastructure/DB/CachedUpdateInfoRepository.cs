@@ -50,8 +50,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Infrastructure.DB
                     oldRecord.HashValue = hashValue;
                     oldRecord.NotifyIntervalDays = notifyIntervalDays;
                     oldRecord.UpdateDateUtc = DateTime.UtcNow;
-                    var b = dbManager.Update<CachedUpdateInfo>(oldRecord);
-                    if (b)
+                    if (dbManager.Update(oldRecord))
                     {
                         ret += 1;
                     }

@@ -36,8 +36,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Infrastructure.DB
                 {
                     // Only the time is refreshed; the record keeps its SID and identity.
                     oldRecord.LastNotifyDateUtc = DateTime.UtcNow;
-                    var b = dbManager.Update<LastNotifyInfo>(oldRecord);
-                    if (b)
+                    if (dbManager.Update(oldRecord))
                     {
                         ret += 1;
                     }

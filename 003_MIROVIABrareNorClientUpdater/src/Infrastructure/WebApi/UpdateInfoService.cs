@@ -57,8 +57,7 @@ namespace MIROVIA.BrareNor.ClientUpdater.Infrastructure.WebApi
             if (response.IsSuccess && !string.IsNullOrWhiteSpace(response.Result))
             {
                 // Malformed JSON throws here, and the exception propagates to the caller.
-                var updateInfo = JsonConvert.DeserializeObject<UpdateInfo>(response.Result);
-                getUpdateInfo.UpdateInfo = updateInfo;
+                getUpdateInfo.UpdateInfo = JsonConvert.DeserializeObject<UpdateInfo>(response.Result);
             }
 
             // The raw response is attached even on failure so the caller can log the status and
