@@ -67,9 +67,8 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.HttpClient
             catch (Exception e)
             {
                 _logger.PrintErrLog(e);
-                // 2000 means the base info file could not be created. Nothing is sent in that
-                // case.
-                return new PcInfoResult(false, StatusKbn.ProgramDefined, 2000, e.Message);
+                // The base info file could not be created. Nothing is sent in that case.
+                return new PcInfoResult(false, StatusKbn.ProgramDefined, (int)ProcessStatus.FailedCreateSysBaseFile, e.Message);
             }
 
             _logger.PrintDebugLog("Create htSysBase.json end. sysBaseFileFullName：" + fullFileName);
@@ -78,21 +77,21 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.HttpClient
             {
                 var result = await PCCheckAndRegistrationAsync(fullFileName, sessionEventData.WindowsUser.User.ToString(), sessionEventData.UserInfo, rootUrl);
                 var response = WebApiUtils.HandleResponse(result);
-                // A successful call can still deny monitoring. 2500 signals "PC not subject to
-                // collection" to the caller as a non-success result.
+                // A successful call can still deny monitoring. UnauthorizedPCInformation signals
+                // "PC not subject to collection" to the caller as a non-success result.
                 if (response.IsSuccess && !result.Result.AllowPCInfo) 
                 {
                     _logger.PrintDebugLog("This PC is not subject to data collection.");
-                    return new PcInfoResult(false, StatusKbn.ProgramDefined, 2500, null); 
+                    return new PcInfoResult(false, StatusKbn.ProgramDefined, (int)ProcessStatus.UnauthorizedPCInformation, null); 
                 }
                 else { return response; }
             }
             catch (Exception e)
             {
                 _logger.PrintErrLog(e);
-                // 2999 covers any exception thrown while sending or reading the file, as distinct
-                // from an HTTP or API failure.
-                return new PcInfoResult(false, StatusKbn.ProgramDefined, 2999, e.Message);
+                // FailedPCCheck covers any exception thrown while sending or reading the file, as
+                // distinct from an HTTP or API failure.
+                return new PcInfoResult(false, StatusKbn.ProgramDefined, (int)ProcessStatus.FailedPCCheck, e.Message);
             }
             finally 
             { 

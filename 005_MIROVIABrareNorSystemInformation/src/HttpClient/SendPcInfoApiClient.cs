@@ -66,8 +66,8 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.HttpClient
             catch (Exception e)
             {
                 _logger.PrintErrLog(e);
-                // 3000 means the inventory file could not be produced. The upload is skipped.
-                return new PcInfoResult(false, StatusKbn.ProgramDefined, 3000, e.Message);
+                // The inventory file could not be produced. The upload is skipped.
+                return new PcInfoResult(false, StatusKbn.ProgramDefined, (int)ProcessStatus.FailedCreateSysInfoFile, e.Message);
             }
 
             _logger.PrintDebugLog("Create htSysInfo.json end. sysInfoFileFullName：" + fullFileName);
@@ -82,9 +82,9 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.HttpClient
             catch (Exception e)
             {
                 _logger.PrintErrLog(e);
-                // 3999 means an exception occurred during the upload step. The matching code for
-                // the PC check is 2999.
-                return new PcInfoResult(false, StatusKbn.ProgramDefined, 3999, e.Message);
+                // An exception occurred during the upload step. The matching code for the PC
+                // check is FailedPCCheck.
+                return new PcInfoResult(false, StatusKbn.ProgramDefined, (int)ProcessStatus.FailedSendPCData, e.Message);
             }
             finally 
             { 

@@ -16,8 +16,8 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Models
     internal class SendLogModel
     {
         /// <summary>
-        /// A day counts as sent only when a log exists with status code 0 or 2500; any other code
-        /// or no row means not sent.
+        /// A day counts as sent only when a log exists with status code Success or
+        /// UnauthorizedPCInformation; any other code or no row means not sent.
         /// </summary>
         internal bool IsSendProcessExecuted(string uid, DateTime targetDate)
         {
@@ -31,8 +31,8 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Models
                 SendLog dbr = db.FindOne<SendLog>(r => r.Sid == uid && r.SendDate == targetDate);
                 if (dbr != null)
                 {
-                    isExecuted = dbr.StatusCode == 0
-                        || dbr.StatusCode == 2500;
+                    isExecuted = dbr.StatusCode == (int)ProcessStatus.Success
+                        || dbr.StatusCode == (int)ProcessStatus.UnauthorizedPCInformation;
                 }
             }
             return isExecuted;

@@ -23,7 +23,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Utils
             var status = ApiResponseStatus.Unknown;
             // This default (success, code 0) is what the caller receives when transport succeeds
             // and the API Code is 0.
-            var httpError = new PcInfoResult(true, StatusKbn.ProgramDefined, 0, null);
+            var result = new PcInfoResult(true, StatusKbn.ProgramDefined, (int)ProcessStatus.Success, null);
             if (webApiResponse.HttpResponse == null) { status = ApiResponseStatus.Unknown; }
             else if (!webApiResponse.HttpResponse.IsSuccess) { status = ApiResponseStatus.ExecutionFailed; }
             else if (!webApiResponse.HttpResponse.IsSuccessStatusCode) { status = ApiResponseStatus.HttpError; }
@@ -37,14 +37,14 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Utils
                     if (webApiResponse.Code != 0)
                     {
                         status = ApiResponseStatus.ApiError;
-                        httpError = new PcInfoResult(false, StatusKbn.ApiStatusCode, webApiResponse.Code, webApiResponse.ErrMsg);
+                        result = new PcInfoResult(false, StatusKbn.ApiStatusCode, webApiResponse.Code, webApiResponse.ErrMsg);
                     }
 
                     break;
                 case ApiResponseStatus.ExecutionFailed:
-                    // 9000 means the request could not be executed at all. RetryException is read
-                    // without a null check here.
-                    httpError = new PcInfoResult(false, StatusKbn.ProgramDefined, 9000, webApiResponse.HttpResponse.RetryException.Message);
+                    // RetryError means the request could not be executed at all. RetryException is
+                    // read without a null check here.
+                    result = new PcInfoResult(false, StatusKbn.ProgramDefined, (int)ProcessStatus.RetryError, webApiResponse.HttpResponse.RetryException.Message);
                     break;
                 case ApiResponseStatus.HttpError:
                     var msg = webApiResponse.HttpResponse.ReasonPhrase;
@@ -56,11 +56,11 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Utils
                         msg = string.Format("Code:{0} Message：{1}", webApiResponse.Code, webApiResponse.ErrMsg);
                     }
 
-                    httpError = new PcInfoResult(false, StatusKbn.HttpStatusCode, (int)webApiResponse.HttpResponse.StatusCode, msg);
+                    result = new PcInfoResult(false, StatusKbn.HttpStatusCode, (int)webApiResponse.HttpResponse.StatusCode, msg);
                     break;
                 case ApiResponseStatus.Unknown:
-                    // 9999 is returned when there is no HTTP response object at all.
-                    httpError = new PcInfoResult(false, StatusKbn.ProgramDefined, 9999, "");
+                    // OtherException is returned when there is no HTTP response object at all.
+                    result = new PcInfoResult(false, StatusKbn.ProgramDefined, (int)ProcessStatus.OtherException, "");
                     break;
             }
             if (status != ApiResponseStatus.Success)
@@ -69,7 +69,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Utils
                 // once here.
                 WriteLogHttpRequestError(webApiResponse);
             }
-            return httpError;
+            return result;
         }
 
         /// <summary>
