@@ -54,7 +54,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub
 
                 #region サービスのインストール後に実行する処理
                 // サービスのインストール後に実行する処理の宣言
-                x.AfterInstall(sss =>
+                x.AfterInstall(settings =>
                 {
                     // システム情報のインストール状態を開始に設定する。
                     var systemSetting = new SystemSettingModel();
@@ -91,7 +91,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub
                     s.WhenStopped((tc, hostControl) => tc.Stop(hostControl));
 
                     // サービス中に発生したSEssionマネージャーのイベントを受け取るの登録する。
-                    s.WhenSessionChanged((tc, hostControl, ars) => tc.SessionChanged(hostControl, ars));
+                    s.WhenSessionChanged((tc, hostControl, arguments) => tc.SessionChanged(hostControl, arguments));
                 });
                 #endregion サービスのインストール情報の設定
                 var assembly = Assembly.GetExecutingAssembly();
@@ -102,7 +102,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub
                 var productName = ((AssemblyProductAttribute)assembly.GetCustomAttributes(typeof(AssemblyProductAttribute), false)[0]).Product;
                 var description = ((AssemblyDescriptionAttribute)assembly.GetCustomAttributes(typeof(AssemblyDescriptionAttribute), false)[0]).Description;
                 // Example: product "X" and description "Y" give the service description "X Y".
-                var serviceDescrition = string.Format("{0} {1}", productName, description);
+                var serviceDescription = string.Format("{0} {1}", productName, description);
                 // The assembly name is used for the display name, the service name and the log
                 // file name. Renaming the assembly therefore registers a different service.
                 var serviceDisplayName = assembly.GetName().Name;
@@ -114,7 +114,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub
 
                 x.EnableShutdown();             // シャットダウン通知を受ける
 
-                x.SetDescription(serviceDescrition);       // サービスの説明をイベントビューワーに設定
+                x.SetDescription(serviceDescription);      // サービスの説明をイベントビューワーに設定
 
                 x.SetDisplayName(serviceDisplayName);      // 表示名を設定
 

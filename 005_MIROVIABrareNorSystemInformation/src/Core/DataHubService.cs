@@ -102,7 +102,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Core
             {
                 _logger.PrintInfoLog("SessionChanged begin. SessionId: " + args.SessionId + ", ReasonCode: " + args.ReasonCode);
 
-                // During service processingInstallState
+                // InstallState: during service processing
                 var sysModel = new SystemSettingModel();
                 // The install state is set before the lock is taken, so every qualifying event
                 // overwrites it even if it later waits or returns early.
@@ -112,9 +112,9 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Core
 
                 _logger.PrintDebugLog("SessionChanged lock");
                 // Every session event shares one static lock, so events run one at a time and the
-                // daily sent check at line 146 sees the log written by an earlier event. Two quick
-                // events, such as a logon followed by a console connect, are handled in turn, not
-                // side by side.
+                // daily sent check (IsSendProcessExecuted) sees the log written by an earlier
+                // event. Two quick events, such as a logon followed by a console connect, are
+                // handled in turn, not side by side.
                 using (await _asyncLock.LockAsync())
                 {
                     _logger.PrintDebugLog("SessionChanged proc start");
@@ -209,11 +209,11 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Core
                     // Get the UUID
                     var sys = new SysInfo();
 
-                    // 1-1 Message retrieval
+                    // Message retrieval
                     var messageApi = new MessageApiClient();
                     var result = await messageApi.GetMessages(sessionEventData, sys.GetUUID(), rootUrl);
 
-                    // 2 Processing the retrieved messages
+                    // Processing the retrieved messages
                     int notificationCount = 0;  // Number of messages to be notified to the user
                     int insertCount = 0;    // Number of messages inserted in the DB
                     int updateCount = 0;    // Number of messages updated in the DB
@@ -238,11 +238,11 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Core
                         {
                             // Start the tray toast application
                             var taskTrayAppManager = new TaskTrayAppManager(sessionEventData.WindowsUser);
-                            var processCount = taskTrayAppManager.IsAppRunning();
-                            _logger.PrintDebugLog(string.Format("ValreRel.TaskTray IsRunning:{0}", processCount));
+                            var isRunning = taskTrayAppManager.IsAppRunning();
+                            _logger.PrintDebugLog(string.Format("ValreRel.TaskTray IsRunning:{0}", isRunning));
                             // The tray app is started only when it is not already running, so that
                             // only one instance runs per user.
-                            if (!processCount)
+                            if (!isRunning)
                             {
                                 _logger.PrintDebugLog("Launch the ValreRel.TaskTray start");
 
@@ -370,11 +370,11 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Core
                                             // the domain, 8 is the logon type and 11 is the
                                             // workstation name. The length check above guarantees
                                             // that index 11 exists.
-                                            var securityId = insertionStrings[8].Trim();
+                                            var logonType = insertionStrings[8].Trim();
                                             var workstationName = insertionStrings[11].Trim();
                                             var targetUserSid = insertionStrings[4].Trim();
                                             // Interactive, unlock, remote interactive or cached interactive logon only
-                                            if (securityId == "2" || securityId == "7" || securityId == "10" || securityId == "11")
+                                            if (logonType == "2" || logonType == "7" || logonType == "10" || logonType == "11")
                                             {
                                                 // Exclude background logon
                                                 if (!string.IsNullOrWhiteSpace(workstationName) && workstationName != "-")
@@ -428,8 +428,8 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Core
                         // If there is information
                         if (lastLogonInfo != null)
                         {
-                            var LLModel = new LastLogonModel();
-                            LLModel.Upsert(lastLogonInfo.Domain, lastLogonInfo.UserName, lastLogonInfo.LogonType, lastLogonInfo.WorkstationName, lastLogonInfo.LogonTime);
+                            var lastLogonModel = new LastLogonModel();
+                            lastLogonModel.Upsert(lastLogonInfo.Domain, lastLogonInfo.UserName, lastLogonInfo.LogonType, lastLogonInfo.WorkstationName, lastLogonInfo.LogonTime);
                         }
                     }
                 }
