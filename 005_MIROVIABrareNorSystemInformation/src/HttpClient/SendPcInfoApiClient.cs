@@ -131,8 +131,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.HttpClient
             {
                 webproxy = settingDTO.Proxy.CreateWebProxy();
             }
-            var result = await new InventoryService(rootUrl, webproxy).SendInventoryAsync(param);
-            return result;
+            return await new InventoryService(rootUrl, webproxy).SendInventoryAsync(param);
         }
     }
 }

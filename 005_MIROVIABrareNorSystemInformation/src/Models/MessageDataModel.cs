@@ -104,8 +104,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Models
                                 dbRecord.EndDate = msg.EndDate;
                                 dbRecord.IsDeleted = false;
                                 dbRecord.UpdateTime = nowDateTime;     //update
-                                var result = db.Update(dbRecord);
-                                if (result == true)
+                                if (db.Update(dbRecord))
                                 {
                                     updateCount++;
                                 }
@@ -146,8 +145,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Models
                     {
                         d.IsDeleted = true;//PCは削除扱いとする
                         d.UpdateTime = nowDateTime;
-                        var result = db.Update(d);
-                        if (result == true)
+                        if (db.Update(d))
                         {
                             deleteCount++;
                         }

@@ -140,8 +140,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Models
                     dbr.StatusCode = statusCode;
                     dbr.Reason = reason;
                     dbr.UpdateTime = DateTime.Now;
-                    var result = db.Update(dbr);
-                    if (result == true)
+                    if (db.Update(dbr))
                     {
                         rtn++;
                     }

@@ -45,8 +45,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Service.DataHub.Models
                 {
                     //既存のデータを更新
                     system.Value = value;
-                    var result = db.Update(system);
-                    if (result == true)
+                    if (db.Update(system))
                     {
                         rtn++;
                     }
