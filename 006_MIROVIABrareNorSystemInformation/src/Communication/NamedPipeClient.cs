@@ -29,7 +29,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Common.Communication
         RetryHelper _retryHelper = null;
 
         public NamedPipeClient(string uid)
-            : this(null as MIROVIA.BrareNor.SystemInformation.Common.Logger.LoggingService, uid)
+            : this(null, uid)
         {
         }
 

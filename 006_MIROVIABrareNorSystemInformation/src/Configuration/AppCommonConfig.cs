@@ -82,9 +82,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Common.Configuration
             if (null != appKey && null != appKey.Value) 
             {
                 //AppKeyセクションのValue値を返す
-                String obj = (appKey.Value).ToString();
-
-                return obj;
+                return appKey.Value;
             }
             else
             {

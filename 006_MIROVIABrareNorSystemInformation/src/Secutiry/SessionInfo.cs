@@ -316,17 +316,17 @@ namespace MIROVIA.BrareNor.SystemInformation.Common.Secutiry
         /// </summary>
         public static LockState GetSessionLockState(uint session_id)
         {
-            IntPtr SessionInfo;
+            IntPtr ppSession;
             uint Count;
 
-            if (WTSQuerySessionInformation(WTS_CURRENT_SERVER, session_id, WTS_INFO_CLASS.WTSSessionInfoEx, out SessionInfo, out Count) == FALSE)
+            if (WTSQuerySessionInformation(WTS_CURRENT_SERVER, session_id, WTS_INFO_CLASS.WTSSessionInfoEx, out ppSession, out Count) == FALSE)
             {
                 return LockState.Unknown;
             }
 
             // Copies the native buffer into managed memory, so the flag value stays valid after
             // the buffer is freed below.
-            WTSINFOEX infoex = (WTSINFOEX)Marshal.PtrToStructure(SessionInfo, typeof(WTSINFOEX));
+            WTSINFOEX infoex = (WTSINFOEX)Marshal.PtrToStructure(ppSession, typeof(WTSINFOEX));
 
             // When this check returns early, the buffer is not passed to WTSFreeMemory.
             if (infoex.Level != 1)
@@ -338,7 +338,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Common.Secutiry
 
             // Freed only after SessionFlags has been copied out, because reading the buffer after
             // freeing it would be invalid.
-            WTSFreeMemory(SessionInfo);
+            WTSFreeMemory(ppSession);
 
             return ConvertSessionFlags(lockState);
         }
@@ -453,7 +453,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Common.Secutiry
             int dataSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
             // Walks the native array one entry at a time by the marshalled struct size, so
             // dataSize must match the native entry size.
-            var current = new IntPtr(pSessionInfo.ToInt64());
+            var current = pSessionInfo;
 
             // セッション情報をリストに変換
             var info = new WTS_SESSION_INFO();
