@@ -66,17 +66,13 @@ namespace MIROVIA.BrareNor.SystemInformation.TaskTray.Models
         /// <returns></returns>
         internal long GetTotalCount(int siteid, string sid, bool showOnlyHidden)
         {
-            long count = 0;
-
             using var dbmanager = new LiteDbManager(SystemEnvironment.GetSystemDbFileFullName(), AppCommonConfig.GetValue("DB_PASSWORD"));
 
             // The same filter as GetData is used, so the count and the paged rows agree on which
             // messages are included.
             Expression<Func<InfoMessage, bool>> expression = CreateFilterExpression(siteid, sid, showOnlyHidden);
 
-            count = dbmanager.Count(expression);
-
-            return count;
+            return dbmanager.Count(expression);
         }
 
         /// <summary>

@@ -1051,7 +1051,7 @@ namespace MIROVIA.BrareNor.SystemInformation.TaskTray.ViewModels
                     // catch below shows.
                     foreach (var item in _selectedItems)
                     {
-                        var @mark = item as InfoMessage;
+                        var mark = item as InfoMessage;
                         if (mark != null)
                         { 
                             mark.Hidden = value;
@@ -1241,7 +1241,7 @@ namespace MIROVIA.BrareNor.SystemInformation.TaskTray.ViewModels
             // Decimal division before Ceiling keeps the remainder: 25 rows at size 10 give 2.5,
             // rounded up to 3, and 0 rows give 0. _pageSize must be nonzero, since decimal
             // division by zero throws DivideByZeroException.
-            return (int)Math.Ceiling((decimal)allcount / (decimal)this._pageSize);
+            return (int)Math.Ceiling((decimal)allcount / this._pageSize);
         }
 
         #endregion
