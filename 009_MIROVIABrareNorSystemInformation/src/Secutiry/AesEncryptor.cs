@@ -102,7 +102,7 @@ namespace MIROVIA.BrareNor.SystemInformation.WebClient.Secutiry
             if ((data.Length - IVSize) <= 0)
             {
                 throw new ArgumentException(
-                    string.Format($"The size of the HTTP response message is invalid. data.Length：{data.Length}"));
+                    $"The size of the HTTP response message is invalid. data.Length：{data.Length}");
             }
 
             // レスポンスで利用するパスワードの設定
@@ -113,7 +113,7 @@ namespace MIROVIA.BrareNor.SystemInformation.WebClient.Secutiry
             try
             {
                 var iv = new byte[IVSize];
-                var encryptedData = new byte[data.Length - IVSize];
+                var decryptedData = new byte[data.Length - IVSize];
 
                 using (var stream = new MemoryStream(data))
                 {
@@ -131,12 +131,12 @@ namespace MIROVIA.BrareNor.SystemInformation.WebClient.Secutiry
                         using (var memoryStream = new MemoryStream())
                         {
                             cryptoStream.CopyTo(memoryStream);
-                            encryptedData = memoryStream.ToArray();
+                            decryptedData = memoryStream.ToArray();
                         }
                     }
                 }
 
-                return encryptedData;
+                return decryptedData;
             }
             catch
             {
