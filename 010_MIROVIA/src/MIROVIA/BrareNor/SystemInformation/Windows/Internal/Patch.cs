@@ -191,8 +191,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
                 if (count == 0) { return null; }
 
                 // すべての履歴を取得
-                var result = updateSearcher.QueryHistory(0, count);
-                return result;
+                return updateSearcher.QueryHistory(0, count);
             }
             catch { throw; }
         }
@@ -202,7 +201,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
         private UnPatchSearchResult GetUnpatches()
         {
             // 本処理
-            Func<string, bool, UpdateCollection> func = (criteria, online) =>
+            Func<string, bool, UpdateCollection> searchUpdates = (criteria, online) =>
             {
                 var session = new UpdateSession();
                 var updateSearcher = session.CreateUpdateSearcher();
@@ -230,11 +229,11 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
             {
                 // Any exception from the online search triggers one offline retry. An exception
                 // from the offline search propagates to the caller.
-                unPatchSearchResult.UnPatchCollection = func.Invoke(SEARCH_UNPATCH_CONDITION, true);
+                unPatchSearchResult.UnPatchCollection = searchUpdates.Invoke(SEARCH_UNPATCH_CONDITION, true);
                 unPatchSearchResult.IsOnline = true;
             } catch {
                 // オンラインが失敗した場合は、ローカルキャッシュ方式で取得を試行する
-                unPatchSearchResult.UnPatchCollection = func.Invoke(SEARCH_UNPATCH_CONDITION, false);
+                unPatchSearchResult.UnPatchCollection = searchUpdates.Invoke(SEARCH_UNPATCH_CONDITION, false);
                 unPatchSearchResult.IsOnline = false;
             }
 

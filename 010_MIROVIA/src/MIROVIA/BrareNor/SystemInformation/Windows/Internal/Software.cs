@@ -96,35 +96,35 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
             {
                 // 第一个参数确定注册表基点；
                 // 第二个参数确定以64位还是32位视图访问。
-                List<SoftwareInfo> systemHlm_Registry32 = GetSoftwareInfo(RegistryHive.LocalMachine, RegistryView.Registry32, REG_UNINSTALL_PATH_1);
+                List<SoftwareInfo> systemView32Path1 = GetSoftwareInfo(RegistryHive.LocalMachine, RegistryView.Registry32, REG_UNINSTALL_PATH_1);
                 // LocalMachine is read in both the 32-bit and 64-bit views with both uninstall
                 // paths; entries that appear in more than one of these locations are removed by
                 // the merge below.
-                List<SoftwareInfo> systemHlm_Registry64 = GetSoftwareInfo(RegistryHive.LocalMachine, RegistryView.Registry32, REG_UNINSTALL_PATH_2);
-                List<SoftwareInfo> systemHkcu_Registry32 = GetSoftwareInfo(RegistryHive.LocalMachine, RegistryView.Registry64, REG_UNINSTALL_PATH_1);
-                List<SoftwareInfo> systemHkcu_Registry64 = GetSoftwareInfo(RegistryHive.LocalMachine, RegistryView.Registry64, REG_UNINSTALL_PATH_2);
-                List<SoftwareInfo> userHlm_Registry32 = null;
-                List<SoftwareInfo> userHlm_Registry64 = null;
-                List<SoftwareInfo> userHkcu_Registry32 = null;
-                List<SoftwareInfo> userHkcu_Registry64 = null;
+                List<SoftwareInfo> systemView32Path2 = GetSoftwareInfo(RegistryHive.LocalMachine, RegistryView.Registry32, REG_UNINSTALL_PATH_2);
+                List<SoftwareInfo> systemView64Path1 = GetSoftwareInfo(RegistryHive.LocalMachine, RegistryView.Registry64, REG_UNINSTALL_PATH_1);
+                List<SoftwareInfo> systemView64Path2 = GetSoftwareInfo(RegistryHive.LocalMachine, RegistryView.Registry64, REG_UNINSTALL_PATH_2);
+                List<SoftwareInfo> userView32Path1 = null;
+                List<SoftwareInfo> userView32Path2 = null;
+                List<SoftwareInfo> userView64Path1 = null;
+                List<SoftwareInfo> userView64Path2 = null;
                 // With no WindowsUser set, the calling process's HKCU is read. Otherwise the
                 // user's hive is read under HKEY_USERS\<SID>, which must be loaded for anything to
                 // be found.
                 if (WindowsUser == null)
                 {
-                    userHlm_Registry32 = GetSoftwareInfo(RegistryHive.CurrentUser, RegistryView.Registry32, REG_UNINSTALL_PATH_1);
-                    userHlm_Registry64 = GetSoftwareInfo(RegistryHive.CurrentUser, RegistryView.Registry32, REG_UNINSTALL_PATH_2);
-                    userHkcu_Registry32 = GetSoftwareInfo(RegistryHive.CurrentUser, RegistryView.Registry64, REG_UNINSTALL_PATH_1);
-                    userHkcu_Registry64 = GetSoftwareInfo(RegistryHive.CurrentUser, RegistryView.Registry64, REG_UNINSTALL_PATH_2);
+                    userView32Path1 = GetSoftwareInfo(RegistryHive.CurrentUser, RegistryView.Registry32, REG_UNINSTALL_PATH_1);
+                    userView32Path2 = GetSoftwareInfo(RegistryHive.CurrentUser, RegistryView.Registry32, REG_UNINSTALL_PATH_2);
+                    userView64Path1 = GetSoftwareInfo(RegistryHive.CurrentUser, RegistryView.Registry64, REG_UNINSTALL_PATH_1);
+                    userView64Path2 = GetSoftwareInfo(RegistryHive.CurrentUser, RegistryView.Registry64, REG_UNINSTALL_PATH_2);
                 }
                 else
                 {
                     string basePath1 = $"{WindowsUser.User.ToString()}\\{REG_UNINSTALL_PATH_1}";
                     string basePath2 = $"{WindowsUser.User.ToString()}\\{REG_UNINSTALL_PATH_2}";
-                    userHlm_Registry32 = GetSoftwareInfo(RegistryHive.Users, RegistryView.Registry32, basePath1);
-                    userHlm_Registry64 = GetSoftwareInfo(RegistryHive.Users, RegistryView.Registry32, basePath2);
-                    userHkcu_Registry32 = GetSoftwareInfo(RegistryHive.Users, RegistryView.Registry64, basePath1);
-                    userHkcu_Registry64 = GetSoftwareInfo(RegistryHive.Users, RegistryView.Registry64, basePath2);
+                    userView32Path1 = GetSoftwareInfo(RegistryHive.Users, RegistryView.Registry32, basePath1);
+                    userView32Path2 = GetSoftwareInfo(RegistryHive.Users, RegistryView.Registry32, basePath2);
+                    userView64Path1 = GetSoftwareInfo(RegistryHive.Users, RegistryView.Registry64, basePath1);
+                    userView64Path2 = GetSoftwareInfo(RegistryHive.Users, RegistryView.Registry64, basePath2);
                 }
                 List<SoftwareInfo> systemMergedList = new List<SoftwareInfo>();
                 List<SoftwareInfo> userMergedList = new List<SoftwareInfo>();
@@ -150,15 +150,15 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
                 };
 
                 // 系统安装的软件
-                mergeAction(systemHlm_Registry32, systemMergedList);
-                mergeAction(systemHlm_Registry64, systemMergedList);
-                mergeAction(systemHkcu_Registry32, systemMergedList);
-                mergeAction(systemHkcu_Registry64, systemMergedList);
+                mergeAction(systemView32Path1, systemMergedList);
+                mergeAction(systemView32Path2, systemMergedList);
+                mergeAction(systemView64Path1, systemMergedList);
+                mergeAction(systemView64Path2, systemMergedList);
                 // 用户安装的软件
-                mergeAction(userHlm_Registry32, userMergedList);
-                mergeAction(userHlm_Registry64, userMergedList);
-                mergeAction(userHkcu_Registry32, userMergedList);
-                mergeAction(userHkcu_Registry64, userMergedList);
+                mergeAction(userView32Path1, userMergedList);
+                mergeAction(userView32Path2, userMergedList);
+                mergeAction(userView64Path1, userMergedList);
+                mergeAction(userView64Path2, userMergedList);
 
                 // 排序
                 systemMergedList = systemMergedList.OrderBy(r => r.Name).ThenBy(r => r.Publisher).ThenBy(r => r.DisplayVersion).ToList();
@@ -187,15 +187,15 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
             List<SoftwareInfo> list = new List<SoftwareInfo>();
             try
             {
-                using (RegistryKey hklm = RegistryKey.OpenBaseKey(registyHive, registryView))
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(registyHive, registryView))
                 {
-                    using (RegistryKey newHkly = hklm.OpenSubKey(subKeyPath, false))
+                    using (RegistryKey uninstallKey = baseKey.OpenSubKey(subKeyPath, false))
                     {
                         // A missing uninstall key yields an empty list rather than an error.
-                        if (newHkly == null) return list;
-                        foreach (var item in newHkly.GetSubKeyNames())
+                        if (uninstallKey == null) return list;
+                        foreach (var item in uninstallKey.GetSubKeyNames())
                         {
-                            using (RegistryKey subReg = newHkly.OpenSubKey(item, false))
+                            using (RegistryKey subReg = uninstallKey.OpenSubKey(item, false))
                             {
                                 // A subkey that cannot be opened is skipped without stopping the
                                 // enumeration.
@@ -282,7 +282,7 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
                 (string.IsNullOrEmpty(releaseType) && string.IsNullOrEmpty(parentDisplayName)))                             // ReleaseType和ParentDisplayName为null
             {
                 //反向判断
-                return systemComponent == null || systemComponent.ToString() == "0"; // SystemComponent != 1
+                return systemComponent == null || systemComponent == "0"; // SystemComponent != 1
             }
             return false;
         }

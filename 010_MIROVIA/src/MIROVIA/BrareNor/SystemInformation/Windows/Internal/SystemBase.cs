@@ -183,9 +183,9 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
             try
             {
                 string windowsUuid = string.Empty;
-                string path = "SELECT UUID FROM Win32_ComputerSystemProduct";
+                string query = "SELECT UUID FROM Win32_ComputerSystemProduct";
 
-                using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(path))
+                using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(query))
                 using (ManagementObjectCollection managementObjectCollection = managementObjectSearcher.Get())
                 {
                     foreach (ManagementObject managementBaseObject in managementObjectCollection)
@@ -469,9 +469,9 @@ namespace MIROVIA.BrareNor.SystemInformation.Windows.Internal
                     username = username.Replace(@"\", @"\\");
                 }
                 username = username.Replace("'", @"\'");
-                string path = string.Format(@"SELECT Name, LastLogon FROM Win32_NetworkLoginProfile WHERE Name = '{0}'", username);
+                string query = string.Format(@"SELECT Name, LastLogon FROM Win32_NetworkLoginProfile WHERE Name = '{0}'", username);
 
-                using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(path))
+                using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(query))
                 using (ManagementObjectCollection managementObjectCollection = managementObjectSearcher.Get())
                 {
                     foreach (ManagementObject managementBaseObject in managementObjectCollection)
