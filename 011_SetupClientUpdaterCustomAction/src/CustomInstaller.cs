@@ -137,12 +137,12 @@ namespace SetupClientUpdaterCustomAction
             var config = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
 
             // 構成されたセクションを取得する。
-            var connectionStringsSection = config.GetSection("appSettings") as AppSettingsSection;
+            var appSettingsSection = config.GetSection("appSettings") as AppSettingsSection;
             // セクションが保護されていない場合
-            if (!connectionStringsSection.SectionInformation.IsProtected)
+            if (!appSettingsSection.SectionInformation.IsProtected)
             {
                 // DataProtectionConfigurationProvider を使用して暗号化する
-                connectionStringsSection.SectionInformation.ProtectSection("DataProtectionConfigurationProvider");
+                appSettingsSection.SectionInformation.ProtectSection("DataProtectionConfigurationProvider");
             }
             // Saves even when the section was already protected, rewriting the file unchanged.
             config.Save();
@@ -300,27 +300,27 @@ namespace SetupClientUpdaterCustomAction
             // and rethrows.
             using (var sc = new ServiceController(SERVICE_NAME))
             {
-                IntPtr hService = IntPtr.Zero; // 初期化
+                IntPtr hServiceConfigDesc = IntPtr.Zero; // 初期化
                 try
                 {
-                    IntPtr handle = sc.ServiceHandle.DangerousGetHandle(); // サービスのハンドルを取得
+                    IntPtr hService = sc.ServiceHandle.DangerousGetHandle(); // サービスのハンドルを取得
 
                     var desc = new SERVICE_DESCRIPTION { lpDescription = discription };
 
                     // The struct holds a string pointer, so StructureToPtr allocates native memory
                     // for the text; DestroyStructure frees it, and the struct block is freed below
                     // with FreeHGlobal.
-                    hService = Marshal.AllocHGlobal(Marshal.SizeOf(desc));
-                    Marshal.StructureToPtr(desc, hService, false);
+                    hServiceConfigDesc = Marshal.AllocHGlobal(Marshal.SizeOf(desc));
+                    Marshal.StructureToPtr(desc, hServiceConfigDesc, false);
 
                     const uint SERVICE_CONFIG_DESCRIPTION = 1;
                     // Level 1 sets the description text; a false return is only logged, so Commit
                     // still succeeds with the description left as it was.
-                    if (!ChangeServiceConfig2(handle, SERVICE_CONFIG_DESCRIPTION, hService))
+                    if (!ChangeServiceConfig2(hService, SERVICE_CONFIG_DESCRIPTION, hServiceConfigDesc))
                     {
                         WriteMessage("Failed to update the service description.");
                     }
-                    Marshal.DestroyStructure(hService, typeof(SERVICE_DESCRIPTION));
+                    Marshal.DestroyStructure(hServiceConfigDesc, typeof(SERVICE_DESCRIPTION));
                 }
                 catch
                 {
@@ -328,9 +328,9 @@ namespace SetupClientUpdaterCustomAction
                 }
                 finally
                 {
-                    if (hService != IntPtr.Zero)
+                    if (hServiceConfigDesc != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(hService);
+                        Marshal.FreeHGlobal(hServiceConfigDesc);
                     }
                 }
             }
