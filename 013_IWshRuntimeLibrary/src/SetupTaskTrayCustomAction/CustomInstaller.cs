@@ -51,10 +51,10 @@ namespace SetupTaskTrayCustomAction
                 // Commit runs only after the files are in place. Any failure below is logged and
                 // rethrown, which fails the installation.
                 base.Commit(savedState);
-                var appDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu);
+                var startMenuFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu);
                 var productName = GetProductNameFromFenrafenConfig();
                 this.CacheProductName(productName);
-                this.CreateShortcut(productName, appDataFolder);
+                this.CreateShortcut(productName, startMenuFolder);
 
                 // 保護ファイル
                 var installPath = Context.Parameters["dir"];
@@ -257,37 +257,37 @@ namespace SetupTaskTrayCustomAction
         /// </summary>
         public bool IsAppRunning(string processName, WindowsIdentity logonUser)
         {
-            var process = Process.GetProcessesByName(processName);
-            if (process == null || process.Length == 0)
+            var processes = Process.GetProcessesByName(processName);
+            if (processes == null || processes.Length == 0)
             {
                 return false;
             }
 
-            var flg = false;
-            foreach (var item in process)
+            var isRunning = false;
+            foreach (var item in processes)
             {
                 // Owners are compared by their SID string, so the match is on the user rather than
                 // the session.
                 if (SessionUtils.GetUserFromProcess(item)?.User.ToString() == logonUser.User.ToString())
                 {
-                    flg = true;
+                    isRunning = true;
                     break;
                 }
             }
 
-            return flg;
+            return isRunning;
         }
 
         private void StopProcess(string exeName)
         {
             var processName = Path.GetFileNameWithoutExtension(exeName);
-            var process = Process.GetProcessesByName(processName);
-            if (process == null || process.Length == 0)
+            var processes = Process.GetProcessesByName(processName);
+            if (processes == null || processes.Length == 0)
             {
                 return;
             }
 
-            foreach (var processItem in process)
+            foreach (var processItem in processes)
             {
                 try
                 {
@@ -326,7 +326,7 @@ namespace SetupTaskTrayCustomAction
             {
                 // If the product name cannot be read from the settings, fall back to the
                 // installer's "productName" parameter.
-                productName = productName = Context.Parameters["productName"];
+                productName = Context.Parameters["productName"];
             }
 
             if (!string.IsNullOrEmpty(productName))
